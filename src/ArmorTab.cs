@@ -1,0 +1,270 @@
+/*
+ * Builds and runs the Armor tab of the reference panel: a caption, a box whose menu picks which
+ * armor to list, a one-line note, and a grid of ArmorRow entries. Build creates these pieces under
+ * the panel and hides them. Layout and PlaceNote position them. Refresh fills the grid through
+ * Wardrobe, writes the note and asks TomePanel to fit the window. The choice made in the box is
+ * stored in TomeOfArmsMod.ArmorList, so Pick only saves it and asks for a refresh, and Shown reads
+ * it back each time. Every entry point returns early until Build has run.
+ */
+using System;
+using System.Text;
+using TMPro;
+using UnityEngine;
+
+namespace TomeOfArms
+{
+    /// The Armor tab, and the one wardrobe in it.
+    internal static class ArmorTab
+    {
+        /// The list box.
+        private const float BoxW = 170f;
+
+        /// The width of the menu the box opens.
+        private const float MenuW = 220f;
+
+        /// Between the caption and its box.
+        private const float CaptionGap = 6f;
+
+        /// The gap between this bar's trailing bits and the enemy
+        /// bar's caption at `BarEnd`.
+        private const float BoxGap = 14f;
+
+        // The colours of a figure that is better or worse.
+        private static readonly Color Better = new Color(0.55f, 0.85f, 0.55f);
+        private static readonly Color Worse  = new Color(0.95f, 0.55f, 0.55f);
+
+        /// <summary>
+        /// Build sets these handles and Forget clears them. The public methods test _caption or
+        /// _grid for null first, so a call made before Build, or after Forget, does nothing.
+        /// </summary>
+        private static Grid<ArmorRow>                 _grid;
+        private static TextMeshProUGUI               _caption;
+        private static TextMeshProUGUI               _label;
+        private static TextMeshProUGUI               _note;
+        private static GameObject                    _button;
+        private static readonly Grid<ArmorRow>.Col[] Cols;
+
+        /// Where this tab's caption and box end, with the gap after
+        /// them.
+        internal static float BarEnd { get; private set; }
+
+        /// How often the tab refreshes: every half a second like the
+        /// rest of the panel, every two against more than 40 rows.
+        internal static float RefreshEvery => _grid != null && _grid.Rows.Count > 40 ? 2f : 0.5f;
+
+        /// Called when the panel is rebuilt, since everything here was
+        /// just destroyed with the skin.
+        internal static void Forget()
+        {
+            _grid = null;
+            _caption = null;
+            _label = null;
+            _note = null;
+            _button = null;
+        }
+
+        internal static void Build(Transform parent)
+        {
+            // Drops any handles left from an earlier build before the new objects are made.
+            Forget();
+
+            _caption = UiKit.Text(parent, "ArmorCaption", "Armor:", 15f, TextAlignmentOptions.Left, UiKit.Dim);
+
+            // MakeBox hands back the box's label through the out parameter, and Refresh later
+            // writes the current choice into it. ToggleMenu runs on each click of the box.
+            _button = BoxMenu.MakeBox(parent, "ArmorButton", ToggleMenu, out _label);
+            _note = UiKit.Text(parent, "ArmorNote", "", 15f, TextAlignmentOptions.Left, UiKit.Body);
+
+            // The grid starts from the saved sort column and direction. It is quiet while the
+            // box's menu or the panel's enemy list is open.
+            _grid = new Grid<ArmorRow>("Armor", Cols, TomeOfArmsMod.ArmorSortColumn, TomeOfArmsMod.ArmorSortDescending, 1)
+            {
+                Name    = r => r.Name,
+                RowTip  = r => r.Tip,
+                Icon    = r => r.Icon,
+                Quiet   = () => BoxMenu.IsOpen || TomePanel.EnemyListOpen,
+            };
+            _grid.Build(parent, "You are not carrying any armor.");
+            // Everything starts hidden until Show(true) is called.
+            Show(false);
+        }
+
+        internal static void Show(bool on)
+        {
+            // Nothing has been built yet, so there is nothing to show or hide.
+            if (_caption == null) return;
+
+            // Hiding the tab closes the menu its box opened.
+            if (!on && BoxMenu.OpenFrom(_button))
+                BoxMenu.Close();
+
+            _caption.gameObject.SetActive(on);
+            _button.SetActive(on);
+            _note.gameObject.SetActive(on);
+            _grid.Show(on);
+        }
+
+        internal static void ScrollToTop()
+        {
+            if (_grid != null) _grid.ScrollToTop();
+        }
+
+        internal static void SyncHeader()
+        {
+            if (_grid != null) _grid.SyncHeader();
+        }
+
+        /// The caption's measured width, or 56 while it is hidden.
+        private static float CaptionWidth()
+        {
+            if (_caption == null) return 0f;
+
+            // While the caption is inactive, its width is taken as 56 instead of being measured.
+            if (!_caption.gameObject.activeInHierarchy) return 56f;
+
+            // Rounds the text's preferred width up and adds 2, so a measured 41.3 gives 44.
+            return Mathf.Ceil(_caption.GetPreferredValues(_caption.text, 0f, 0f).x) + 2f;
+        }
+
+        /// The caption and its box, then the grid.
+        internal static void Layout(float w, float h)
+        {
+            if (_caption == null) return;
+
+            float at = 30f;
+
+            float wide = CaptionWidth();
+            UiKit.Place(_caption.rectTransform, at, 54f, wide, 28f);
+            at += wide + CaptionGap;
+
+            UiKit.Place((RectTransform)_button.transform, at, 54f, BoxW, 28f);
+            // With a caption 44 wide, the box starts at 30 + 44 + 6 = 80, and BarEnd is 80 + 170 +
+            // 14 = 264.
+            BarEnd = at + BoxW + BoxGap;
+
+            _grid.Place(w, h);
+        }
+
+        /// `at` is where the bar's trailing bits start,
+        /// past wherever the enemy's box ended for the panel's width.
+        internal static void PlaceNote(float at, float w)
+        {
+            if (_note == null) return;
+
+            // The width is what is left of w after a right margin of 30, and never less than 40.
+            // With w = 600, at = 400 gives 170, while at = 580 gives 40.
+            UiKit.Place(_note.rectTransform, at, 54f, Mathf.Max(40f, w - 30f - at), 28f);
+        }
+
+        /// What the box calls it.
+        private static string Shown()
+        {
+            // Tries a kind name first, then "Nearby" and "All" ignoring case, and treats anything
+            // else as "Carried". It always returns the exact spelling, so the plain == comparisons
+            // in Refresh and ToggleMenu match.
+            string Saved = TomeOfArmsMod.ArmorList.Value ?? "";
+
+            Wardrobe.Kind Kind = Wardrobe.FindKind(Saved);
+            if (Kind != null) return Kind.Name;
+
+            if (string.Equals(Saved, "Nearby", StringComparison.OrdinalIgnoreCase))
+                return "Nearby";
+
+            if (string.Equals(Saved, "All", StringComparison.OrdinalIgnoreCase))
+                return "All";
+
+            return "Carried";
+        }
+
+        /// Collects the rows for what the box shows, renders them and
+        /// fits the window round them.
+        internal static void Refresh(Player player, Foe foe)
+        {
+            // Only the player is required; foe may be null and is passed on as it is.
+            if (_caption == null || player == null) return;
+
+            string What = Shown();
+
+            // Collect refills the grid's own row list for the chosen list.
+            Wardrobe.Collect(player, foe, _grid.Rows, What);
+
+            _label.text = What;
+            // Note reads Wardrobe's worn-armor and hardest-hit figures, so it is built after
+            // Collect.
+            _note.text  = Note(foe);
+
+            _grid.SetEmptyText(What == "Carried" ? "You are not carrying any armor."
+                                                 : "No armor to list.");
+
+            _grid.Render();
+
+            float Height;
+            // When Fit gives no height, the window is left as it is.
+            if (!_grid.Fit(out Height)) return;
+
+            // The bar's width: the caption, the box, the enemy's box and
+            // the note.
+            float Width = 60f + CaptionWidth() + CaptionGap + BoxW + BoxGap + TomePanel.EnemyBoxSpan + _note.GetPreferredValues(_note.text, 0f, 0f).x + 4f;
+            // The width adds up the bar's pieces with 60 of margin and 4 of slack. A 44 caption, a
+            // 120 enemy span and a 300 note give 60 + 44 + 6 + 170 + 14 + 120 + 300 + 4 = 718.
+            TomePanel.FitWindow(Height, Width, _grid.Rows.Count);
+        }
+
+        /// The note's words, for `Refresh` — the worn armor and,
+        /// against a foe, what its hardest hit does to it.
+        private static string Note(Foe foe)
+        {
+            StringBuilder S = new StringBuilder();
+
+            // Every form of the note starts with the worn armor figure.
+            S.Append("Wearing ").Append(Arsenal.Number(Wardrobe.WornArmor)).Append(" armor");
+
+            if (foe == null)
+                return S.Append("  ·  pick an enemy to see what its hardest hit does to you").ToString();
+
+            // A negative WornTaken is read as the foe having no attacks.
+            if (Wardrobe.WornTaken < 0f) return S.Append("  ·  ").Append(foe.Name).Append(" has no attacks").ToString();
+
+            // Otherwise the note gives the hardest hit's name and raw figure, then, after the
+            // arrow, the figure for the worn armor.
+            return S.Append("  ·  ").Append(Wardrobe.HardestName).Append(' ').Append(Arsenal.Number(Wardrobe.HardestRaw)).Append(" → ").Append(Arsenal.Number(Wardrobe.WornTaken)).ToString();
+        }
+
+        private static void ToggleMenu()
+        {
+            // A second click on the box closes its menu.
+            if (BoxMenu.OpenFrom(_button)) { BoxMenu.Close(); return; }
+
+            // When the menu cannot open from this box, no rows are added.
+            if (!BoxMenu.Open(_button)) return;
+
+            // A row is ticked when its name matches the current choice exactly.
+            string Were = Shown();
+
+            BoxMenu.Row("Carried",    Were == "Carried",    () => Pick("Carried"),    "The armor, shields and accessories in your inventory.");
+            BoxMenu.Row("Nearby",     Were == "Nearby",     () => Pick("Nearby"),     "Your inventory, and what is in chests near you.");
+            BoxMenu.Row("All",        Were == "All",        () => Pick("All"),        "Every piece that can be made.");
+            BoxMenu.Rule();
+
+            foreach (Wardrobe.Kind Kind in Wardrobe.Kinds)
+            {
+                // The name is copied into a local so that each row's callback picks its own kind.
+                string Name = Kind.Name;
+                BoxMenu.Row(Name, Were == Name, () => Pick(Name), "Every one of this kind that can be made, whether or not you have it.");
+            }
+
+            // The menu is sized only after all of its rows are added.
+            BoxMenu.Size(MenuW);
+        }
+
+        private static void Pick(string shown)
+        {
+            // Only the choice is stored. The list is rebuilt on the next refresh and starts
+            // scrolled to the top, because its rows change.
+            TomeOfArmsMod.ArmorList.Value = shown;
+            BoxMenu.Close();
+            ScrollToTop();
+            TomePanel.RefreshSoon();
+        }
+    }
+}
