@@ -42,7 +42,82 @@ namespace TomeOfArms
         private static TextMeshProUGUI               _label;
         private static TextMeshProUGUI               _note;
         private static GameObject                    _button;
-        private static readonly Grid<ArmorRow>.Col[] Cols;
+        private static readonly Grid<ArmorRow>.Col[] Cols =
+        {
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Item", Header = "Item", Left = true, Weight = 20f,
+                Tip = "Each armor piece, shield and accessory, a row for each level. Gold is what you wear; dimmed is not in your inventory. Hover a row for all it does.",
+                Text = r => r.Name, Tint = r => r.Worn ? UiKit.Gold : r.Origin == WeaponOrigin.Carried ? UiKit.Body : UiKit.Dim
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Slot", Header = "Slot", Left = true, Weight = 9f,
+                Tip = "Where it is worn.",
+                Text = r => r.SlotName, Sort = r => (float)r.Slot
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Taken", Header = "Taken", Weight = 8f,
+                Tip = "What the enemy you picked does to you with its hardest hit, at no stars, with this on in place of what you wear in its slot. A shield is measured blocking. Green is less than you take now, red more.",
+                Text = r => r.Taken < 0f ? "-" : Arsenal.Number(r.Taken), Sort = r => r.Taken,
+                Tint = r => r.Compare < 0 ? Better : r.Compare > 0 ? Worse : UiKit.Body
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Armor", HighFirst = true, Header = "Armor", Weight = 7f,
+                Tip = "The armor it gives at its level. Only helmets, chests, legs and capes have any.",
+                Text = r => r.Armor > 0f ? Arsenal.Number(r.Armor) : "-", Sort = r => r.Armor
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Block", HighFirst = true, Header = "Block", Weight = 7f,
+                Tip = "A shield's block armor at its level and your Blocking skill: how much of a hit it stops.",
+                Text = r => r.Block > 0f ? Arsenal.Number(r.Block) : "-", Sort = r => r.Block
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Parry", HighFirst = true, Header = "Parry", Weight = 9f,
+                Tip = "Block armor on a parry, a block raised just before the hit lands: Block times the shield's parry bonus, shown in brackets.",
+                Text = r => r.Parry > 0f ? Arsenal.Number(r.Parry) + " (×" + Arsenal.Number(r.ParryBonus) + ")" : "-", Sort = r => r.Parry
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Weight", Header = "Weight", Weight = 7f,
+                Tip = "What it weighs.",
+                Text = r => Arsenal.Number(r.Weight), Sort = r => r.Weight
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Move", HighFirst = true, Header = "Move", Weight = 7f,
+                Tip = "What it does to your movement speed while worn.",
+                Text = r => Wardrobe.Percent(r.Move), Sort = r => r.Move
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Count", HighFirst = true, Header = "Count", Weight = 6f,
+                Tip = "How many of it at this level are listed: in your inventory and, when shown, in chests nearby.",
+                Text = r => r.Count.ToString(), Sort = r => r.Count
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Resists", Header = "Resists", Left = true, Weight = 12f,
+                Tip = "Damage types it makes you resist, with the multiple where it is not one half.",
+                Text = r => r.Resists
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Weak", Header = "Weak To", Left = true, Weight = 12f,
+                Tip = "Damage types it makes you weak to, with the multiple where it is not half again.",
+                Text = r => r.Weak
+            },
+            new Grid<ArmorRow>.Col
+            {
+                Key = "Effect", Header = "Effect", Left = true, Weight = 20f,
+                Tip = "The effect it brings when worn, the one its set adds, and its eitr regen. Hover a row for what they do.",
+                Text = r => r.Effect
+            }
+        };
 
         /// Where this tab's caption and box end, with the gap after
         /// them.

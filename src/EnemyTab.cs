@@ -377,7 +377,7 @@ namespace TomeOfArms
             List<FoeAttack> attacks = foe.Attacks;
             if (attacks.Count > 0)
             {
-                FoeAttack hardest = Bestiary.MostOf(attacks);
+                HitData.DamageTypes hardest = Bestiary.MostOf(attacks);
                 row.Attacks = Bestiary.DamageText(hardest);
                 row.AttackMost = attacks[0].Total;
 

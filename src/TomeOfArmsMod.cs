@@ -474,9 +474,9 @@ namespace TomeOfArms
             TomePanel.Close();
             TomePause.Release();
             // Written out now too: a dead mod is not ticked, so the timer would never get there by itself.
-            SwingTimes.SaveIfDue(force: true);
-            DamageLog.SaveIfDue(force: true);
-            UsedWeapons.SaveIfDue(force: true);
+            SwingTimes.SaveIfDue(now: true);
+            DamageLog.SaveIfDue(now: true);
+            UsedWeapons.SaveIfDue(now: true);
             // The null check covers an Awake that failed before the Harmony instance was created.
             _harmony?.UnpatchSelf();
         }

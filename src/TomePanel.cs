@@ -295,13 +295,13 @@ namespace TomeOfArms
             {
                 new Column
                 {
-                    // Gold marks the weapon in hand. A row whose origin is Equipped but which is
+                    // Gold marks the weapon in hand. A row whose origin is Carried but which is
                     // not in hand reads plain, and every other origin is dimmed. An ammunition
                     // name, when present, follows the weapon's name after a plus.
                     Key = "Weapon", Header = "Weapon", Weight = 27, Left = true,
                     Tip = "The weapon, with the arrow or bolt it would fire. Gold is what you have equipped; dimmed is a weapon you are not carrying.",
                     Text = r => r.AmmoName.Length > 0 ? r.Name + "  +  " + r.AmmoName : r.Name,
-                    Tint = r => r.Equipped ? UiKit.Gold : r.Origin == WeaponOrigin.Equipped ? UiKit.Body : UiKit.Dim,
+                    Tint = r => r.Equipped ? UiKit.Gold : r.Origin == WeaponOrigin.Carried ? UiKit.Body : UiKit.Dim,
                 },
                 new Column
                 {
@@ -1189,10 +1189,10 @@ namespace TomeOfArms
             _enemyLabel.text = _foe?.Name ?? "none picked";
             _sourceLabel.text = SourceMenu.Label();
             _skillLabel.text = SkillLabel();
-            // The empty message points to the player's own gear only when the list is Equipped
+            // The empty message points to the player's own gear only when the list is Carried
             // with no weapon kind chosen. Otherwise it says plainly that nothing fits.
             if (_empty != null)
-                _empty.text = TomeOfArmsMod.WeaponList.Value == WeaponSource.Equipped
+                _empty.text = TomeOfArmsMod.WeaponList.Value == WeaponSource.Carried
                            && string.IsNullOrEmpty(TomeOfArmsMod.WeaponKind.Value)
                     ? "You are not carrying any weapons."
                     : "No weapons to list.";
@@ -1263,7 +1263,7 @@ namespace TomeOfArms
             // does not have, or the player's own.
             if (row.Origin == WeaponOrigin.Used)
                 return "The highest level you have fought with it at. Right-click to override the upgrade level.";
-            if (row.Origin != WeaponOrigin.Equipped && row.Origin != WeaponOrigin.Stored)
+            if (row.Origin != WeaponOrigin.Carried && row.Origin != WeaponOrigin.Stored)
                 return "Not one you have, so shown at level 1. Right-click to override the upgrade level.";
             return "Right-click to override the upgrade level.";
         }
