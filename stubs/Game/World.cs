@@ -415,6 +415,10 @@ namespace StandIn
             Humanoid hound = Creature<Humanoid>("Barkhound", Character.Faction.ForestMonsters, 90f, "Slash:Resistant,Frost:Resistant,Fire:Weak");
             hound.m_defaultItems = new[] { Claw("Barkhound_bite", new HitData.DamageTypes { m_slash = 14f, m_pierce = 6f },
                 Swing("hound_bite", AttackType.Horizontal, 1, 0f, 0.3f, 0.3f, 0.8f)) };
+            // The pack's leader: the same creature by name and hide, only tougher.
+            Humanoid leader = Creature<Humanoid>("BarkhoundLeader", Character.Faction.ForestMonsters, 110f, "Slash:Resistant,Frost:Resistant,Fire:Weak");
+            leader.m_name = hound.m_name;
+            leader.m_defaultItems = hound.m_defaultItems;
 
             Humanoid raider = Creature<Humanoid>("GnarlkinRaider", Character.Faction.ForestMonsters, 120f, "Pierce:Resistant,Blunt:Weak,Poison:Resistant");
             raider.m_defaultItems = new[] { Claw("Gnarlkin_cudgel", new HitData.DamageTypes { m_blunt = 18f },
