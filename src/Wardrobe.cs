@@ -586,15 +586,14 @@ namespace TomeOfArms
                 }
                 return;
             }
-            ArmorRow row = Build(player, foe, outfit, wornBlocked, item, slot, worn);
-            row.Origin = origin;
+            ArmorRow row = Build(player, foe, outfit, wornBlocked, item, slot, worn, origin);
             seen[key] = row;
             names.Add(item.m_shared.m_name);
             into.Add(row);
         }
 
         private static ArmorRow Build(Player player, Foe foe, Outfit outfit, float wornBlocked, ItemDrop.ItemData item,
-            ArmorSlot slot, bool worn)
+            ArmorSlot slot, bool worn, WeaponOrigin origin)
         {
             ItemDrop.ItemData.SharedData shared = item.m_shared;
             // At least 1, so a zero max quality still reads as level 1 of 1.
@@ -614,7 +613,8 @@ namespace TomeOfArms
                 MaxQuality = maxQuality,
                 Weight = shared.m_weight,
                 Move = shared.m_movementModifier,
-                Worn = worn
+                Worn = worn,
+                Origin = origin
             };
             // MaxArmor is the armor at max quality and the same world level.
             if (IsBody(slot))
