@@ -17,7 +17,7 @@ namespace UnityEngine
         // Host events delivered inside the next frame, after the pointer's.
         private static readonly List<Action> s_actions = new List<Action>();
 
-        /// <summary>Every object destroyed, time back to 0, input cleared.</summary>
+        /// <summary>Every object destroyed, time at its normal scale, input cleared.</summary>
         public static void Reset()
         {
             foreach (var go in GameObject.s_all.Where(g => g.transform.parent == null).ToList()) go.DestroyNow();

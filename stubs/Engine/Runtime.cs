@@ -25,10 +25,10 @@ namespace UnityEngine
             time += deltaTime;
         }
 
+        // The clocks run on: the plug-in's statics outlive a host and hold frames and times from before.
         internal static void Reset()
         {
-            time = unscaledTime = deltaTime = 0;
-            frameCount = 0;
+            deltaTime = 0;
             timeScale = 1;
             fixedDeltaTime = Step;
         }
