@@ -94,14 +94,15 @@ namespace TomeOfArms
             // As a prefix, all of this runs before the network shutdown itself.
             TomePanel.Close();
             TomePause.Release();
+            // Saved before the caches are cleared: the report written after the damage log refills them.
+            SwingTimes.SaveIfDue(true);
+            DamageLog.SaveIfDue(true);
+            UsedWeapons.SaveIfDue(true);
             Bestiary.Reset();
             SkillOverride.ClearAll();
             LevelOverride.ClearAll();
             WeaponCatalog.Reset();
             Wardrobe.Reset();
-            SwingTimes.SaveIfDue(true);
-            DamageLog.SaveIfDue(true);
-            UsedWeapons.SaveIfDue(true);
         }
     }
 }
