@@ -137,7 +137,7 @@ namespace Example
             Print(root.transform, 0);
             foreach (GameObject go in Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
             {
-                if (go.activeInHierarchy && go.name.Contains("Tip") && go.GetComponent<TMP_Text>() != null && go.transform.parent != null
+                if (go.activeInHierarchy && go.GetComponent<TMP_Text>() != null && go.transform.parent != null
                     && go.transform.parent.name.Contains("Tip") && !PathOf(go.transform).Contains(root.name))
                     _out.WriteLine("tooltip: " + go.GetComponent<TMP_Text>().text);
             }
