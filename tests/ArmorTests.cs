@@ -17,7 +17,6 @@ namespace TomeOfArms.Tests
     public class ArmorTests : HostTest
     {
         // Wardrobe keeps its chest and recipe lists per session (dropped at logout); each test is a new one.
-        public ArmorTests() => Wardrobe.Reset();
 
         private static readonly Color Better = new Color(0.55f, 0.85f, 0.55f), Worse = new Color(0.95f, 0.55f, 0.55f);
 

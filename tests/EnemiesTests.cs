@@ -13,17 +13,9 @@ using Object = UnityEngine.Object;
 
 namespace TomeOfArms.Tests
 {
-    public class EnemiesTests : HostTest, IDisposable
+    public class EnemiesTests : HostTest
     {
         private static readonly Color Yellow = new Color(1f, 0.89f, 0.29f), Gray = new Color(0.66f, 0.66f, 0.66f);
-
-        public EnemiesTests() => Bestiary.Reset();
-
-        void IDisposable.Dispose()
-        {
-            Bestiary.Reset();
-            Dispose();
-        }
 
         /// <summary>The rows shown, each its cells' texts joined by |.</summary>
         private List<string> Rows()

@@ -2,10 +2,12 @@
  * The base of the tests: each test gets the example host in a folder of its own (the loader's config
  * under it), the stand-in world loaded and the plug-in loaded as the loader does. Run feeds host
  * events and returns what the host printed for them. The tests run one at a time: the engine, the
- * world and the plug-in's settings are process-wide.
+ * world and the plug-in's settings are process-wide, so each test first puts the plug-in's in-memory
+ * records and per-session caches back the way a new process has them (NewProcess).
  */
 using System;
 using System.IO;
+using System.Reflection;
 using Example;
 using Xunit;
 
@@ -21,8 +23,29 @@ namespace TomeOfArms.Tests
 
         protected HostTest()
         {
+            NewProcess();
             Directory.CreateDirectory(Root);
             Host = new Host(Out, Root);
+        }
+
+        /// <summary>The records, the report's complaint and the session caches as a new process has them.</summary>
+        protected static void NewProcess()
+        {
+            foreach (Type type in new[] { typeof(DamageLog), typeof(SwingTimes), typeof(UsedWeapons), typeof(Report) })
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (f.IsLiteral) continue;
+                    if (f.IsInitOnly) (f.GetValue(null) as System.Collections.IDictionary)?.Clear();
+                    else f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                }
+            // The three that start at something other than nothing.
+            foreach ((string name, float value) in new[] { ("_lastEnemyTime", -1000f), ("_lastStart", -1000f), ("_hitRoll", 1f) })
+                typeof(DamageLog).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
+            Bestiary.Reset();
+            WeaponCatalog.Reset();
+            Wardrobe.Reset();
+            SkillOverride.ClearAll();
+            LevelOverride.ClearAll();
         }
 
         /// <summary>Runs the host events and returns what the host printed for them.</summary>

@@ -27,10 +27,8 @@ namespace TomeOfArms.Tests
         private static int Cached(Type type, string field) =>
             ((ICollection)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count;
 
-        // The records are the process's: a weapon at a quality never swung before changes all three.
-        private static int _quality = 100;
-
-        private void SwingNew(string weapon) => Run("give " + weapon + " " + ++_quality, "equip " + weapon, "attack Mossback");
+        // A weapon never swung before changes all three records.
+        private void SwingNew(string weapon) => Run("give " + weapon, "equip " + weapon, "attack Mossback");
 
         // Leaves all three records changed since their last save, with their next timed save still 15 s away.
         private void RecordsChangedNotYetSaved()

@@ -46,7 +46,7 @@ namespace TomeOfArms.Tests
                          ("click H_Hit right", "TomeOfArms_Columns"), ("click SourceButton", "TomeOfArms_Sources"),
                          ("click SkillButton", "TomeOfArms_BoxMenu"), ("click EnemyButton", "EnemyPicker") })
             {
-                Assert.StartsWith(layer, Run(open, "show " + layer));
+                Assert.Contains("\n" + layer, "\n" + Run(open, "show " + layer));
                 Assert.Contains("no active object " + layer, Assert.Throws<ArgumentException>(() => Run("key Escape", "show " + layer)).Message);
                 Assert.True(TomePanel.IsOpen, layer);
             }

@@ -23,22 +23,6 @@ namespace TomeOfArms.Tests
 {
     public class RecordTests : HostTest
     {
-        public RecordTests() => NewProcess();
-
-        private static void NewProcess()
-        {
-            foreach (Type type in new[] { typeof(DamageLog), typeof(SwingTimes), typeof(UsedWeapons) })
-                foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    if (f.IsLiteral) continue;
-                    if (f.IsInitOnly) (f.GetValue(null) as System.Collections.IDictionary)?.Clear();
-                    else f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-                }
-            // The three that start at something other than nothing.
-            foreach ((string name, float value) in new[] { ("_lastEnemyTime", -1000f), ("_lastStart", -1000f), ("_hitRoll", 1f) })
-                typeof(DamageLog).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
-        }
-
         /// <summary>The game quits (the plug-in is destroyed) and starts again on the same folder.</summary>
         private void NextRun()
         {

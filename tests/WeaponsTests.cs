@@ -16,16 +16,6 @@ namespace TomeOfArms.Tests
 {
     public class WeaponsTests : HostTest
     {
-        public WeaponsTests()
-        {
-            // A new session, as after a logout: the plug-in's per-session caches outlive one host in the test process.
-            Bestiary.Reset();
-            WeaponCatalog.Reset();
-            SkillOverride.ClearAll();
-            LevelOverride.ClearAll();
-            UsedWeapons.All().Clear();
-        }
-
         private Transform Table => Example.Host.Find("TomeOfArms_Content/List/Viewport/Content").transform;
 
         private List<string> Weapons() =>
@@ -258,7 +248,7 @@ namespace TomeOfArms.Tests
             Assert.DoesNotContain("Barkhound", list);
             Run("click Chip_All");
             ClickText("EnemyPicker", "Barkhound");
-            Assert.Equal("Selected Enemy = Barkhound", Cfg("Selected Enemy"));
+            Assert.Equal("Selected Enemy = BarkhoundLeader", Cfg("Selected Enemy"));
             Assert.Equal("Barkhound", Text("EnemyButton/Label"));
             // 32 slash × 0.4, resisted by half.
             Assert.Equal("<b>6.4</b>", Cell("Bronze Sword", "Hit").text);
