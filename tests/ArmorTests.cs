@@ -51,7 +51,6 @@ namespace TomeOfArms.Tests
             return Run("show ArmorNote");
         }
 
-        private static string Text(string path) => Host.Find(path).GetComponent<TMP_Text>().text;
 
         /// <summary>Opens the Armor box and clicks the row of that name in its menu.</summary>
         private List<string> Pick(string label)

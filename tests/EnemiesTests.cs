@@ -33,7 +33,6 @@ namespace TomeOfArms.Tests
 
         private List<string> Names() => Rows().Select(r => r.Split('|')[0]).ToList();
 
-        private static string Text(string path) => Example.Host.Find(path).GetComponent<TMP_Text>().text;
 
         /// <summary>Opens the box's menu and clicks the row with that label, as the pointer does.</summary>
         private void Pick(string box, string label)
@@ -148,8 +147,7 @@ namespace TomeOfArms.Tests
             Assert.Equal("Attacks ▼", Text("H_Attacks/Label"));
 
             Run("key F11");
-            Host.Dispose();
-            Host = new Example.Host(Out, Root);
+            Restart();
             Run("key F11");
             Assert.Equal("Stonewarden", Names()[0]);
         }

@@ -56,6 +56,17 @@ namespace TomeOfArms.Tests
             return Out.ToString().Substring(from);
         }
 
+        /// <summary>The game quits (the plug-in is destroyed) and starts again, as a new process, on the same folder.</summary>
+        protected void Restart()
+        {
+            Host.Dispose();
+            NewProcess();
+            Host = new Host(Out, Root);
+        }
+
+        /// <summary>The text of the first active object at path.</summary>
+        protected static string Text(string path) => Host.Find(path).GetComponent<TMPro.TMP_Text>().text;
+
         protected string ConfigText => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", TomeOfArmsMod.ModGuid + ".cfg"));
 
         protected string RecordFile(string name) => Path.Combine(Root, "BepInEx", "config", "TomeOfArms", name);

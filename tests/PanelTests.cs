@@ -24,12 +24,6 @@ namespace TomeOfArms.Tests
             return bars == 3 ? state + "+slash" : state;
         }
 
-        private void Restart()
-        {
-            Host.Dispose();
-            Host = new Example.Host(Out, Root);
-        }
-
         [Fact]
         public void OpenKeyAndCrossOpenAndCloseAndEscapeClosesOneLayerAtATime()
         {

@@ -23,14 +23,6 @@ namespace TomeOfArms.Tests
 {
     public class RecordTests : HostTest
     {
-        /// <summary>The game quits (the plug-in is destroyed) and starts again on the same folder.</summary>
-        private void NextRun()
-        {
-            Host.Dispose();
-            NewProcess();
-            Host = new Example.Host(Out, Root);
-        }
-
         private string Read(string name) => File.Exists(RecordFile(name)) ? File.ReadAllText(RecordFile(name)).Replace("\r", "") : "";
 
         private string Line(string name, string key) => Read(name).Split('\n').FirstOrDefault(l => l.StartsWith(key + "\t")) ?? "";
@@ -43,7 +35,7 @@ namespace TomeOfArms.Tests
             Run("give KnifeFang 2", "equip SwordBronze");
             Run(Swings(3, "Barkhound"));
             Run("equip KnifeFang", "attack Barkhound", "frames 300");
-            NextRun();
+            Restart();
 
             // Barkhound resists slash (x0.5). Sword, 32 slash, three chained swings, the last a finisher (x2):
             // 32 x 0.3246 x 0.5 = 5.194 -> /0.4 = 12.98; 32 x 0.2832 x 0.5 = 4.531 -> 11.33; 64 x 0.3901 x 0.5 = 12.48 -> 31.21.
@@ -73,7 +65,7 @@ namespace TomeOfArms.Tests
             Run("console tome");
             Run(Swings(3, "Mossback"));
             Run("frames 250");
-            NextRun();
+            Restart();
 
             // sword_slash: its blow at 0.3 s freezes the swinger 0.15 s (8 frames), the next link may begin at 0.45 s:
             // 0.62 s for the first two links; the last runs to its end at 0.75 s: 0.92 s. Each landed once.
@@ -90,7 +82,7 @@ namespace TomeOfArms.Tests
         public void WeaponsUsedAreNotedWithTheirQualityAndTheUsedListListsThem()
         {
             Run("give KnifeFang 3", "equip KnifeFang", "attack Mossback");
-            NextRun();
+            Restart();
             Assert.Equal("$item_knifefang\t3", Line("weapons-used.txt", "$item_knifefang"));
 
             Run("chest KnifeFang 2", "chest ClubOak", "console tome");
@@ -152,7 +144,7 @@ namespace TomeOfArms.Tests
             Run("logout");
             Assert.Equal(3, Hits());
 
-            NextRun();
+            Restart();
             Run("equip SwordBronze", "attack Stonewarden", "attack Stonewarden");
             Assert.Equal(4, Hits());
             Host.Dispose();

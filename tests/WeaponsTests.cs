@@ -29,7 +29,6 @@ namespace TomeOfArms.Tests
 
         private static float PanelWidth => Example.Host.Find("TomeOfArms_Panel").GetComponent<RectTransform>().sizeDelta.x;
 
-        private string Text(string path) => Example.Host.Find(path).GetComponent<TMP_Text>().text;
 
         private string Tip() => Run("show Mover").Split("tooltip: ").Skip(1).FirstOrDefault() ?? "";
 
@@ -105,8 +104,7 @@ namespace TomeOfArms.Tests
             Assert.Equal("Sort Column = Stamina", Cfg("Sort Column"));
             Assert.Equal("Sort Descending = true", Cfg("Sort Descending"));
             Run("click H_Stamina");
-            Host.Dispose();
-            Host = new Example.Host(Out, Root);
+            Restart();
             Run("give SwordBronze", "give ClubOak", "give KnifeFang", "key F11");
             Assert.Equal(new[] { "Fists", "Adder Fang", "Bronze Sword", "Oak Club" }, Weapons());
             Assert.Equal("Stamina ▲", Text("H_Stamina/Label"));
