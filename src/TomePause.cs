@@ -11,25 +11,23 @@ namespace TomeOfArms
     internal static class TomePause
     {
         /// <summary>The tome wants the game paused: it is open with Pause While Open on.</summary>
-        private static bool _wanted;
+        private static bool Wanted => TomePanel.IsOpen && TomeOfArmsMod.PauseWhileOpen != null && TomeOfArmsMod.PauseWhileOpen.Value;
 
         /// <summary>The tome paused the game itself, so it is the tome's to undo.</summary>
         private static bool _took;
 
         /// <summary>Whether the tome's pause holds: it asked for one and the game is paused.</summary>
-        internal static bool Paused => _wanted && Game.IsPaused();
+        internal static bool Paused => Wanted && Game.IsPaused();
 
         /// <summary>Makes the pause match the window and the setting: taken while wanted and allowed,
         /// released when no longer wanted.</summary>
         internal static void Refresh()
         {
-            bool want = TomePanel.IsOpen && TomeOfArmsMod.PauseWhileOpen != null && TomeOfArmsMod.PauseWhileOpen.Value;
-            if (!want)
+            if (!Wanted)
             {
                 Release();
                 return;
             }
-            _wanted = true;
             // Already paused: by the tome, which keeps it, or by someone else, whose pause it is.
             if (Game.IsPaused()) return;
             // Not paused, though the tome may have taken it before: the game let it go, so ask again.
@@ -43,7 +41,6 @@ namespace TomeOfArms
         /// game's menu is not up and holding a pause of its own.</summary>
         internal static void Release()
         {
-            _wanted = false;
             if (!_took) return;
             _took = false;
             if (Game.IsPaused() && !Menu.IsVisible()) Game.Unpause();
