@@ -96,7 +96,7 @@ namespace TomeOfArms
             var go = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(ScrollRect));
             go.transform.SetParent(parent, false);
             // Clear, but a raycast target, so the wheel scrolls wherever the pointer is over the list.
-            go.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
+            go.GetComponent<Image>().color = Color.clear;
 
             var viewport = new GameObject("Viewport", typeof(RectTransform), typeof(RectMask2D)).GetComponent<RectTransform>();
             viewport.SetParent(go.transform, false);
