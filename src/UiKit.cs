@@ -287,7 +287,7 @@ namespace TomeOfArms
             if (parts.Length != 2) return false;
             if (!float.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
                 || !float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
-                || float.IsNaN(x) || float.IsInfinity(x) || float.IsNaN(y) || float.IsInfinity(y))
+                || !float.IsFinite(x) || !float.IsFinite(y))
                 return false;
             a = x;
             b = y;
