@@ -384,7 +384,7 @@ namespace TomeOfArms
 
             internal static void Hide()
             {
-                if (_frame != null && _frame.gameObject.activeSelf) _frame.gameObject.SetActive(false);
+                if (_frame != null) _frame.gameObject.SetActive(false);
             }
 
             /// <summary>Keeps a shown tip below and right of the pointer, turned back inside the canvas at its
