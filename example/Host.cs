@@ -6,13 +6,10 @@
  * messages and what the tome shows. At the end of input the plug-in is destroyed, as when the game quits.
  */
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using StandIn;
 using TMPro;
