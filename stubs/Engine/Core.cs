@@ -11,7 +11,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -133,8 +133,6 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Component> m_components = new List<Component>();
         [NonSerialized] private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -147,7 +145,6 @@ namespace UnityEngine
         private GameObject(bool _) { }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -268,8 +265,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static GameObject Find(string name) => s_all.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-
         internal void RegisterTree()
         {
             s_all.Add(this);
@@ -296,7 +291,6 @@ namespace UnityEngine
         public Transform transform => _go.transform;
         public override string name { get => _go.name; set => _go.name = value; }
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);

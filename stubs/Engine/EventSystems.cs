@@ -40,7 +40,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
         public GameObject pointerPress { get; set; }
@@ -147,7 +146,6 @@ namespace UnityEngine.EventSystems
             {
                 int b = (int)d.button;
                 d.delta = pos - s_last;
-                d.position = pos;
                 if (Input.GetMouseButtonDown(b)) Press(d, hit);
                 if (Input.GetMouseButtonUp(b)) Release(d, hit);
                 else if (Input.GetMouseButton(b)) Move(d);

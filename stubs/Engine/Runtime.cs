@@ -1,8 +1,6 @@
-// Stand-in for the engine (Unity): its runtime services. Time (advanced by EngineHost.Frame), Screen (fixed at
-// 1920x1080), Cursor, Debug (to the console), Application (its log event), SceneManager (one scene holding every
-// root object).
+// Stand-in for the engine (Unity): its runtime services. Time (advanced by EngineHost.Frame), Cursor, Debug (to
+// the console), Application (its log event), and SceneManager (empty).
 using System;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -34,13 +32,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Screen
-    {
-        public static int width => (int)EngineHost.ScreenSize.x;
-        public static int height => (int)EngineHost.ScreenSize.y;
-    }
-
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -48,7 +40,7 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Log, Exception }
 
     public static class Application
     {
@@ -65,24 +57,14 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(LogType.Log, message?.ToString(), null);
-        public static void LogWarning(object message) => Application.Log(LogType.Warning, message?.ToString(), null);
-        public static void LogError(object message) => Application.Log(LogType.Error, message?.ToString(), null);
         public static void LogException(Exception e) => Application.Log(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    /// <summary>The one scene: every object lives in it.</summary>
-    public struct Scene
-    {
-        public string name => "Main";
-        public GameObject[] GetRootGameObjects() => GameObject.s_all.Where(g => g.transform.parent == null).ToArray();
-    }
-
+    /// <summary>Empty: the plug-in names this namespace in usings but calls nothing in it.</summary>
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene();
     }
 }

@@ -12,12 +12,11 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight,
-        MidlineLeft, Midline, MidlineRight, Justified,
+        TopLeft, Left, Center, Right,
     }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum FontStyles { Bold = 1, Italic = 2 }
 
     public class TMP_FontAsset : UnityEngine.Object
     {
@@ -68,7 +67,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Pin }
         public enum CharacterValidation { None, Digit, Integer, Decimal, Alphanumeric, Name, EmailAddress }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }

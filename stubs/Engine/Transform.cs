@@ -151,15 +151,6 @@ namespace UnityEngine
             set { anchoredPosition += (Vector2)(value - position); }
         }
 
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            Rect r = WorldRect();
-            corners[0] = new Vector3(r.xMin, r.yMin);
-            corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax);
-            corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             int i = (int)axis;

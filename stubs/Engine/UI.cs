@@ -1,6 +1,6 @@
 // Stand-in for the engine's (Unity) UI: Canvas, CanvasRenderer, Sprite, Texture2D, UnityEvent, and in UnityEngine.UI
 // the graphics (Graphic, Image), Shadow and Outline, Selectable and Button, ScrollRect, RectMask2D, the layout
-// components (LayoutElement, vertical and horizontal layout groups, ContentSizeFitter) and the layout pass that sizes
+// components (LayoutElement, vertical layout groups, ContentSizeFitter) and the layout pass that sizes
 // and places children the way the engine's layout groups do (children from the top left). Nothing is drawn.
 using System;
 using System.Collections.Generic;
@@ -24,11 +24,8 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        public int width { get; }
-        public int height { get; }
-        private Color[] _pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
+        public Texture2D(int width, int height) { }
+        public void SetPixels(Color[] colors) { }
         public void Apply() { }
     }
 
@@ -158,7 +155,7 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
@@ -273,7 +270,6 @@ namespace UnityEngine.UI
     {
         private int _left, _right, _top, _bottom;
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { _left = left; _right = right; _top = top; _bottom = bottom; }
         public int left { get => _left; set { _left = value; Layout.Dirty(); } }
         public int right { get => _right; set { _right = value; Layout.Dirty(); } }
         public int top { get => _top; set { _top = value; Layout.Dirty(); } }
@@ -399,11 +395,6 @@ namespace UnityEngine.UI
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
         private protected override bool Vertical => true;
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-        private protected override bool Vertical => false;
     }
 
     public class ContentSizeFitter : UIBehaviour

@@ -333,7 +333,6 @@ public class Attack
 
 public interface IDestructible
 {
-    void Damage(HitData hit);
 }
 
 public class Character : MonoBehaviour, IDestructible
@@ -731,10 +730,9 @@ public class StatusEffect : ScriptableObject
     public float m_tickInterval = 1f;
     public ZDOID m_attacker = ZDOID.None;
     private float m_tickTimer;
-    private int m_level = 1;
 
     public int NameHash() => StringComparer.Ordinal.GetHashCode(m_name);
-    public void SetLevel(int itemLevel, float skillLevel) => m_level = Mathf.Max(1, itemLevel);
+    public void SetLevel(int itemLevel, float skillLevel) { }
 
     public string GetTooltipString()
     {

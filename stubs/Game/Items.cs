@@ -11,7 +11,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Ammo, Helmet, Chest, Legs, Shoulder, Utility, Trinket }
+        public enum ItemType { None, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Ammo, Helmet, Chest, Legs, Shoulder, Utility, Trinket }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
@@ -20,7 +20,6 @@ public class ItemDrop : MonoBehaviour
         public int m_worldLevel;
         public bool m_equipped;
         public long m_crafterID;
-        public string m_crafterName = "";
         public GameObject m_dropPrefab;
 
         [Serializable]
@@ -136,7 +135,6 @@ public class Inventory
 
 public class Container : MonoBehaviour
 {
-    public string m_name = "$piece_chest";
     private readonly Inventory m_inventory = new Inventory();
 
     public Inventory GetInventory() => m_inventory;

@@ -54,7 +54,7 @@ public class TextInput : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 
     public static MessageHud instance;
     internal readonly List<string> m_messages = new List<string>();
@@ -75,21 +75,16 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleEventArgs
     {
-        public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
     public class ConsoleCommand
     {
-        public string Command, Description;
         private readonly ConsoleEvent m_action;
 
         /// <summary>Registers the command under its name, replacing one of the same name.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
@@ -112,7 +107,7 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command: " + args[0]);
             return;
         }
-        command.RunAction(new ConsoleEventArgs { Args = args, FullLine = text.Trim(), Context = this });
+        command.RunAction(new ConsoleEventArgs { Context = this });
     }
 }
 

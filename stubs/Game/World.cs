@@ -511,7 +511,6 @@ namespace StandIn
         {
             ItemDrop.ItemData item = Make(prefab, quality);
             item.m_crafterID = Player.GetPlayerID();
-            item.m_crafterName = "You";
             s_chest.GetInventory().AddItem(item);
             Dictionary<string, float> made = Game.instance.GetPlayerProfile().m_playerStats[0].m_itemCraftStats;
             made.TryGetValue(item.m_shared.m_name, out float count);

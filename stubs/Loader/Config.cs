@@ -47,9 +47,7 @@ namespace BepInEx.Configuration
 
     public class SettingChangedEventArgs : EventArgs
     {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-
-        public ConfigEntryBase ChangedSetting { get; }
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { }
     }
 
     public abstract class ConfigEntryBase

@@ -36,9 +36,6 @@ namespace BepInEx.Configuration
             return keys.Count == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
 
-        /// <summary>The main key went down this frame while every modifier is held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
         public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 31 + (int)k);

@@ -21,9 +21,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public static class Paths
