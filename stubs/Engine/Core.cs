@@ -83,7 +83,7 @@ namespace UnityEngine
         {
             for (Type t = from.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsInitOnly && TryClone(f.GetValue(from), map, depth, out var v)) f.SetValue(to, v);
+                    if (!f.IsDefined(typeof(NonSerializedAttribute), false) && !f.IsInitOnly && TryClone(f.GetValue(from), map, depth, out var v)) f.SetValue(to, v);
         }
 
         /// <summary>Objects are remapped, events, arrays, lists and [Serializable] classes copied (ten levels deep,
