@@ -88,8 +88,8 @@ namespace TomeOfArms
             {
                 return;
             }
-            // The timer and flag are reset before writing, so a failed write leaves changes
-            // unsaved until another change marks the table dirty.
+            // The timer and flag are reset before writing; a failed write marks the table dirty
+            // again, so the next due or forced save tries again.
             _nextSave = Time.unscaledTime + 15f;
             _dirty = false;
             try
@@ -112,6 +112,7 @@ namespace TomeOfArms
             }
             catch (Exception ex)
             {
+                _dirty = true;
                 TomeOfArmsMod.Log.LogWarning(
                     "Tome of Arms could not save its list of weapons used: " + ex.Message);
             }

@@ -672,7 +672,7 @@ namespace TomeOfArms
                 case Character.Faction.Demon:
                     return Heightmap.Biome.AshLands;
                 case Character.Faction.AshlandsMonsters:
-                    return Heightmap.Biome.DeepNorth;
+                    return Heightmap.Biome.AshLands;
                 default:
                     return Heightmap.Biome.None;
             }

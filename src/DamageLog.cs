@@ -618,7 +618,7 @@ namespace TomeOfArms
             if (!now && Time.unscaledTime < _nextSave) return;
             _nextSave = Time.unscaledTime + 15f;
             // Cleared before writing, so a change made while the text is built marks the log dirty
-            // again.
+            // again; a failed write marks it dirty too.
             _dirty = false;
 
             try
@@ -684,6 +684,8 @@ namespace TomeOfArms
             }
             catch (Exception e)
             {
+                // Still unsaved, so the next due or forced save tries again.
+                _dirty = true;
                 TomeOfArmsMod.Log.LogWarning("Tome of Arms could not save its damage log: " + e.Message);
             }
 

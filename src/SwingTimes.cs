@@ -380,8 +380,8 @@ namespace TomeOfArms
             // Passing true writes at once, as long as something has changed.
             if (!now && Time.unscaledTime < _nextSave)
                 return;
-            // The flag is cleared before writing, so a failed write is not retried until a new
-            // measurement sets it again.
+            // The flag is cleared before writing, and set again when the write fails, so the next
+            // due or forced save tries again.
             _nextSave = Time.unscaledTime + 15f;
             _dirty = false;
             try
@@ -422,6 +422,7 @@ namespace TomeOfArms
             }
             catch (Exception error)
             {
+                _dirty = true;
                 TomeOfArmsMod.Log.LogWarning("Tome of Arms could not save its swing times: " + error.Message);
             }
         }
@@ -432,7 +433,8 @@ namespace TomeOfArms
                 return;
             _loaded = true;
             // The built-in lines go in first. The file is then merged over them, keeping the
-            // shorter times, the higher strike counts and the summed samples.
+            // shorter times, the higher strike counts and the summed samples; a saved line already
+            // holds its built-in line's figures, so it takes that line's place.
             foreach (string line in BuiltIn)
                 Merge(line);
             try
@@ -440,7 +442,10 @@ namespace TomeOfArms
                 if (!File.Exists(FilePath))
                     return;
                 foreach (string line in File.ReadAllLines(FilePath))
+                {
+                    _times.Remove(line.Split('\t')[0]);
                     Merge(line);
+                }
             }
             catch (Exception error)
             {

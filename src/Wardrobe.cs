@@ -577,12 +577,15 @@ namespace TomeOfArms
             ArmorRow existing;
             if (seen.TryGetValue(key, out existing))
             {
-                // A worn copy found later becomes the row's item and marks the row worn.
+                // A worn copy found later stands for the row: the row is built again from it, as
+                // worn, since its figures and tip were worked out for a copy swapped in.
                 existing.Count++;
                 if (worn && !existing.Worn)
                 {
-                    existing.Worn = true;
-                    existing.Item = item;
+                    ArmorRow wornRow = Build(player, foe, outfit, wornBlocked, item, slot, true, origin);
+                    wornRow.Count = existing.Count;
+                    into[into.IndexOf(existing)] = wornRow;
+                    seen[key] = wornRow;
                 }
                 return;
             }

@@ -193,10 +193,13 @@ namespace TomeOfArms.Tests
             List<SpawnSystem.SpawnData> spawns = Object.FindAnyObjectByType<SpawnSystem>().m_spawnLists[0].m_spawners;
             spawns.Find(s => s.m_prefab.name == "Mossback").m_biome = Heightmap.Biome.Swamp;
             spawns.Find(s => s.m_prefab.name == "GnarlkinRaider" && s.m_requiredGlobalKey == "").m_enabled = false;
+            // With no spawns, a creature lives where its faction does.
+            spawns.FindAll(s => s.m_prefab.name == "Bogshade").ForEach(s => s.m_enabled = false);
+            ZNetScene.instance.GetPrefab("Bogshade").GetComponent<Character>().m_faction = Character.Faction.AshlandsMonsters;
             Bestiary.Reset();
             Run("key F11", "click TabEnemies");
             // The calf spawns nowhere, and goes where the Mossback now does; the raider's only spawn left is gated.
-            Assert.Equal(new[] { "Gnarlkin Raider|Meadows", "Barkhound|Black Forest", "Bogshade|Swamp", "Mossback|Swamp", "Mossback Calf|Swamp", "Stonewarden|Boss" },
+            Assert.Equal(new[] { "Gnarlkin Raider|Meadows", "Barkhound|Black Forest", "Mossback|Swamp", "Mossback Calf|Swamp", "Bogshade|Ashlands", "Stonewarden|Boss" },
                 Rows().Select(r => string.Join("|", r.Split('|').Take(2))));
         }
 
