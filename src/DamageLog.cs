@@ -684,7 +684,6 @@ namespace TomeOfArms
             }
             catch (Exception e)
             {
-                // Still unsaved, so the next due or forced save tries again.
                 _dirty = true;
                 TomeOfArmsMod.Log.LogWarning("Tome of Arms could not save its damage log: " + e.Message);
             }

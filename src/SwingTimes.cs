@@ -432,9 +432,8 @@ namespace TomeOfArms
             if (_loaded)
                 return;
             _loaded = true;
-            // The built-in lines go in first. The file is then merged over them, keeping the
-            // shorter times, the higher strike counts and the summed samples; a saved line already
-            // holds its built-in line's figures, so it takes that line's place.
+            // The built-in lines go in first. A saved line already holds its built-in line's
+            // figures, so it takes that line's place rather than being merged over it.
             foreach (string line in BuiltIn)
                 Merge(line);
             try
