@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using HarmonyLib;
 using UnityEngine;
 
 namespace TomeOfArms;

@@ -7,7 +7,6 @@
  */
 using System;
 using HarmonyLib;
-using UnityEngine;
 
 namespace TomeOfArms
 {

@@ -6,15 +6,11 @@
  * panel for a refresh, so every change of filter or weapon flows back through Refresh. Forget must
  * run before a rebuild so no stale widget or cached row survives.
  */
-using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace TomeOfArms
 {

@@ -4,11 +4,6 @@
  * caches it.
  */
 using System.Collections.Generic;
-using HarmonyLib;
-using TMPro;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace TomeOfArms;
 

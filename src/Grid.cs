@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static TomeOfArms.UiKit;
 

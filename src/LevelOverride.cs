@@ -3,9 +3,7 @@
  * exact ordinal name. Set and Clear ask the panel to refresh when the table changes.
  */
 using System.Collections.Generic;
-using BepInEx;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace TomeOfArms;
 

@@ -4,7 +4,6 @@
  * computed it. The Menu.Show prefix skips the original whenever it returns false.
  */
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace TomeOfArms

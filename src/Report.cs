@@ -15,7 +15,6 @@ using System.IO;
 using System.Text;
 using BepInEx;
 using UnityEngine;
-using Debug = UnityEngine.Debug;
 
 namespace TomeOfArms;
 

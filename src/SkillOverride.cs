@@ -3,16 +3,8 @@
  * type. Set and Clear ask the panel to refresh when the table changes; ClearAll empties it without
  * a refresh.
  */
-using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using static UnityEngine.RectTransform;
-using Object = UnityEngine.Object;
-using Debug = UnityEngine.Debug;
 
 namespace TomeOfArms;
 

@@ -2,13 +2,7 @@
  * Holds counts and sums for hits, damage by kind and by type, swings and misses, and Add merges
  * another tally into this one field by field.
  */
-using BepInEx;
-using BepInEx.Configuration;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace TomeOfArms
 {

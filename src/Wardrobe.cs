@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using HarmonyLib;
 using UnityEngine;
 
 namespace TomeOfArms
