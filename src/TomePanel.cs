@@ -56,7 +56,7 @@ namespace TomeOfArms
         /// This works out to 54 + 28 + 36 = 118. The scrolling list starts there, and FitWindow's
         /// height sums count from it.
         /// </summary>
-        internal const float ListTop = BarY + 28f + 36f;          // the info bar, plus room for its wrapped second line
+        internal const float ListTop = BarY + BarH + 36f;          // the info bar, plus room for its wrapped second line
         /// <summary>
         /// SidePad is kept on both sides of the table and of the bar. BottomPad is kept below the
         /// list.
@@ -173,8 +173,8 @@ namespace TomeOfArms
         /// The window's current size in canvas units, kept here rather than read back. Layout
         /// writes it to the panel, and FitWindow and the grip change it.
         /// </summary>
-        private static float _w = 1160f;
-        private static float _h = 460f;
+        private static float _w = W;
+        private static float _h = H;
 
         /// <summary>How wide a caption is, so the box after it can start right behind it. A hidden one is
         /// not laid out yet, so it gets a fixed guess.</summary>
@@ -582,7 +582,7 @@ namespace TomeOfArms
             if (_root == null || _headerLabels.Count < Columns.Length) return;
             // The first row's vs Enemy cell is the probe for every cell, since all cells share
             // CellFont. With no rows, only the headers are measured.
-            var probe = _rowUis.Count > 0 ? _rowUis[0].Cells[5] : null;
+            var probe = _rowUis.Count > 0 ? _rowUis[0].Cells[HitColumn] : null;
             // The first row's combo-count text, which is smaller than the cells, measures the
             // counts at their own size.
             var comboSample = _rowUis.Count > 0 ? _rowUis[0].ComboHits : null;
@@ -607,7 +607,7 @@ namespace TomeOfArms
                     // Room for what shares the cell: the icon on the first column, the level on Skill,
                     // the hit count on Combo.
                     if (i == 0) cell += 42;
-                    else if (i == 2) cell += 48;
+                    else if (i == SkillColumn) cell += 48;
                     else if (i == ComboColumn) cell += Measure(comboSample, 'n', ComboHitsText(row)) + 10 + TabPad;
                     else cell += TabPad;
                     // The header, with room for its sort arrow, is the starting width. The arrow
@@ -661,9 +661,9 @@ namespace TomeOfArms
         {
             if (_root == null) return;
             // Each axis has its own setting, and an axis that is off keeps its current size.
-            bool width = TomeOfArmsMod.AutoWidth.Value, height = TomeOfArmsMod.AutoHeight.Value;
+            bool fitWidth = TomeOfArmsMod.AutoWidth.Value, fitHeight = TomeOfArmsMod.AutoHeight.Value;
             // With both settings off, the window keeps whatever size it has.
-            if (!width && !height) return;
+            if (!fitWidth && !fitHeight) return;
             var rt = _root.GetComponent<RectTransform>();
             var parent = rt.parent as RectTransform;
             // Without a parent, the only limits are the fixed maxima.
@@ -688,7 +688,7 @@ namespace TomeOfArms
             float rowsH = rows * 28f + (rows - 1) * 2f + TabPad;
             // The upper bound never drops below MinH, so a cramped screen gives MinH rather than
             // an inverted range.
-            float hTarget = height ? Mathf.Clamp(ListTop + rowsH + BottomPad, MinH, Mathf.Max(MinH, Mathf.Min(MaxH, availH))) : _h;
+            float hTarget = fitHeight ? Mathf.Clamp(ListTop + rowsH + BottomPad, MinH, Mathf.Max(MinH, Mathf.Min(MaxH, availH))) : _h;
             // The list scrolls when the rows need more than the height left under ListTop. Rows
             // that overflow by half a unit or less count as fitting.
             bool scrolls = rowsH > hTarget - ListTop - BottomPad + .5f;
@@ -696,7 +696,7 @@ namespace TomeOfArms
             // acts as a floor. For example, columns totalling 900 that scroll give 900 + 60 + 12 +
             // 14 = 986.
             float wFit = Mathf.Max(total + 2 * SidePad + TabPad + (scrolls ? 14f : 0), bar);
-            float wTarget = width ? Mathf.Clamp(wFit, MinW, Mathf.Max(MinW, Mathf.Min(MaxW, availW))) : _w;
+            float wTarget = fitWidth ? Mathf.Clamp(wFit, MinW, Mathf.Max(MinW, Mathf.Min(MaxW, availW))) : _w;
             // Changes under half a unit on both axes are ignored, so repeated refreshes do not lay
             // the window out again.
             if (Mathf.Abs(wTarget - _w) < .5f && Mathf.Abs(hTarget - _h) < .5f) return;
@@ -721,13 +721,13 @@ namespace TomeOfArms
                 SpanColumn(ui.Cells[i].rectTransform, Columns[i], i == 0 ? 36 : 6);
             // The skill name stops 42 short of its column's right edge. That leaves room for the
             // right-aligned level, which spans the whole column.
-            ui.Cells[2].rectTransform.offsetMax = new Vector2(-42, 0);
-            SpanColumn(ui.SkillLevel.rectTransform, Columns[2], 6f);
+            ui.Cells[SkillColumn].rectTransform.offsetMax = new Vector2(-42, 0);
+            SpanColumn(ui.SkillLevel.rectTransform, Columns[SkillColumn], 6f);
             SpanColumn(ui.ComboHits.rectTransform, Columns[ComboColumn], 6f);
             // Hover strips get no left inset here, and no right inset after the next assignment,
             // so each one covers its whole column.
-            SpanColumn((RectTransform)ui.HitHover.transform, Columns[5], 0f);
-            SpanColumn((RectTransform)ui.SkillHover.transform, Columns[2], 0f);
+            SpanColumn((RectTransform)ui.HitHover.transform, Columns[HitColumn], 0f);
+            SpanColumn((RectTransform)ui.SkillHover.transform, Columns[SkillColumn], 0f);
             SpanColumn((RectTransform)ui.LevelHover.transform, Columns[LevelColumn], 0f);
             ((RectTransform)ui.HitHover.transform).offsetMax = ((RectTransform)ui.SkillHover.transform).offsetMax = ((RectTransform)ui.LevelHover.transform).offsetMax = Vector2.zero;
         }
@@ -1113,7 +1113,7 @@ namespace TomeOfArms
             foreach (var c in Columns)
                 if (c.Shown && string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase)) return c;
             // vs Enemy has no switch, so it always shows and is always a valid fallback.
-            return Columns[5];                                          // vs Enemy
+            return Columns[HitColumn];                                          // vs Enemy
         }
 
         private static void Sort()
@@ -1324,12 +1324,12 @@ namespace TomeOfArms
                 ui.Cells[i] = cell;
             }
             // The skill name leaves room for its level at the column's right.
-            ui.Cells[2].rectTransform.offsetMax = new Vector2(-36, 0);
+            ui.Cells[SkillColumn].rectTransform.offsetMax = new Vector2(-36, 0);
             // The skill level is right-aligned across the whole Skill column, beside the
             // left-aligned name.
             ui.SkillLevel = UiKit.Text(go.transform, "SkillLevel", "", CellFont,
                 TextAlignmentOptions.Right, UiKit.Dim);
-            SpanColumn(ui.SkillLevel.rectTransform, Columns[2], 6f);
+            SpanColumn(ui.SkillLevel.rectTransform, Columns[SkillColumn], 6f);
             // The combo count is left-aligned in the Combo column, at 15, beside the right-aligned
             // figure.
             ui.ComboHits = UiKit.Text(go.transform, "ComboHits", "", 15f,
@@ -1360,7 +1360,7 @@ namespace TomeOfArms
             var hitGo = new GameObject("HitHover",
                 typeof(RectTransform), typeof(CanvasRenderer), typeof(UI.Image), typeof(UiKit.Hover));
             hitGo.transform.SetParent(go.transform, false);
-            SpanColumn(hitGo.transform as RectTransform, Columns[5], 0f);
+            SpanColumn(hitGo.transform as RectTransform, Columns[HitColumn], 0f);
             var hitImg = hitGo.GetComponent<UI.Image>();
             // Alpha zero keeps the strip invisible, while raycastTarget lets it take the pointer
             // on top of the row.
@@ -1380,7 +1380,7 @@ namespace TomeOfArms
             var skillGo = new GameObject("SkillHover",
                 typeof(RectTransform), typeof(CanvasRenderer), typeof(UI.Image), typeof(UiKit.Hover));
             skillGo.transform.SetParent(go.transform, false);
-            SpanColumn(skillGo.transform as RectTransform, Columns[2], 0f);
+            SpanColumn(skillGo.transform as RectTransform, Columns[SkillColumn], 0f);
             var skillImg = skillGo.GetComponent<UI.Image>();
             skillImg.color = new Color(1, 1, 1, 0);
             skillImg.raycastTarget = true;
@@ -1402,13 +1402,13 @@ namespace TomeOfArms
                 if (row == null || row.SkillName.Length == 0) return;
                 ClosePicker(); GearMenu.Close(); UiKit.Tip.Hide(); SourceMenu.Close(); ColumnMenu.Close();
                 var skill = row.Skill;
-                float own = TomeOfArmsMod.EqualLevel;
+                float equalLevel = TomeOfArmsMod.EqualLevel;
                 // The way-back entry names the level the row would return to: the equal level when
                 // one is set, otherwise the player's own.
-                string else_ = own >= 0 ? "Back to equal (" + Mathf.RoundToInt(own) + ")" : "Back to yours (" + Mathf.RoundToInt(row.OwnSkillLevel) + ")";
+                string backLabel = equalLevel >= 0 ? "Back to equal (" + Mathf.RoundToInt(equalLevel) + ")" : "Back to yours (" + Mathf.RoundToInt(row.OwnSkillLevel) + ")";
                 BoxMenu.Close();
                 // The true argument marks this as a skill popup; the level popup passes false.
-                TryPopup.Open(_content, "Try " + row.SkillName + " at level", true, new[] { 0, 25, 50, 75, 100 }, else_, row.SkillOverridden,
+                TryPopup.Open(_content, "Try " + row.SkillName + " at level", true, new[] { 0, 25, 50, 75, 100 }, backLabel, row.SkillOverridden,
                     picked => SkillOverride.Set(skill, picked), () => SkillOverride.Clear(skill));
             };
             // Upgrade level: a right-click tries the weapon at any of its levels, like the skill.
@@ -1665,7 +1665,7 @@ namespace TomeOfArms
                 PickerHeader("Nearby");
                 // A Nearby creature that is also in the full list appears twice, once in each
                 // section.
-                foreach (var f in near) { var captured = f; PickerRow(f.Name, Bestiary.TierName(f), ReferenceEquals(f, _foe), () => Pick(captured)); }
+                foreach (var f in near) PickerRow(f.Name, Bestiary.TierName(f), ReferenceEquals(f, _foe), () => Pick(f));
             }
 
             var all = Bestiary.All();
@@ -1698,10 +1698,9 @@ namespace TomeOfArms
             PickerHeader(title);
             foreach (var f in pool)
             {
-                var captured = f;
                 // The first row of the main list, never a Nearby row, and what Enter picks.
                 _firstMatch ??= f;
-                PickerRow(f.Name, Bestiary.TierName(f), ReferenceEquals(f, _foe), () => Pick(captured));
+                PickerRow(f.Name, Bestiary.TierName(f), ReferenceEquals(f, _foe), () => Pick(f));
             }
         }
 
@@ -2082,8 +2081,6 @@ namespace TomeOfArms
             _headerRow = row.GetComponent<RectTransform>();
             foreach (var col in Columns)
             {
-                // Captured per iteration, so each click sorts by its own column.
-                var captured = col;
                 var go = new GameObject("H_" + col.Key,
                     typeof(RectTransform), typeof(CanvasRenderer), typeof(UI.Image), typeof(UI.Button), typeof(UiKit.Hover));
                 go.transform.SetParent(row.transform, false);
@@ -2095,7 +2092,7 @@ namespace TomeOfArms
                 var btn = go.GetComponent<UI.Button>();
                 btn.transition = UI.Selectable.Transition.None;
                 btn.targetGraphic = img;
-                btn.onClick.AddListener(() => OnHeaderClicked(captured));
+                btn.onClick.AddListener(() => OnHeaderClicked(col));
                 var rt = go.GetComponent<RectTransform>();
                 // A pixel clear on each side, so neighbouring header cells read apart.
                 rt.anchorMin = new Vector2(col.Start, 0); rt.anchorMax = new Vector2(col.End, 1);
@@ -2110,7 +2107,7 @@ namespace TomeOfArms
                 {
                     if (img != null) img.color = on ? hot : normal;
                     // Hidden while the column menu is open.
-                    if (on && !ColumnMenu.IsOpen) UiKit.Tip.Show(TipParent(), captured.Tip); else UiKit.Tip.Hide();
+                    if (on && !ColumnMenu.IsOpen) UiKit.Tip.Show(TipParent(), col.Tip); else UiKit.Tip.Hide();
                 };
                 // A right-click opens the column menu.
                 hover.OnRightClick = () =>
@@ -2139,10 +2136,10 @@ namespace TomeOfArms
             img.color = new Color(0.06f, 0.045f, 0.03f, 0.98f);
             // The list's own background stops clicks falling through to the table.
             img.raycastTarget = true;     // a click on the list's own background should not fall through to the table
-            var plate = _picker.AddComponent<UI.Outline>();
-            plate.effectColor = new Color(0.75f, 0.62f, 0.40f, 0.9f);
+            var outline = _picker.AddComponent<UI.Outline>();
+            outline.effectColor = new Color(0.75f, 0.62f, 0.40f, 0.9f);
             // The same edge as the boxes, but stronger.
-            plate.effectDistance = new Vector2(1f, -1f);
+            outline.effectDistance = new Vector2(1f, -1f);
 
             // Every keystroke filters the list again, and Enter picks the first match.
             _search = UiKit.InputField(_picker.transform, "Search", "Search enemies...", 40,
@@ -2158,7 +2155,7 @@ namespace TomeOfArms
 
             // The enemy rows sit in their own scroll list inside the picker, one unit apart.
             _pickerList = UiKit.ScrollList(_picker.transform, "List", out _pickerScroll);
-            ((_pickerList.GetComponent<UI.VerticalLayoutGroup>()).spacing) = 1;
+            _pickerList.GetComponent<UI.VerticalLayoutGroup>().spacing = 1;
 
             // The list starts hidden; OpenPicker shows it.
             _picker.SetActive(false);
@@ -2342,30 +2339,30 @@ namespace TomeOfArms
             ArmorTab.Layout(_w, _h);
 
             // The enemy box takes about a quarter of the width, within limits.
-            float enemy = Mathf.Clamp(inW * 0.24f, 180, EnemyBoxMax);
-            float slabel = CaptionWidth(_sourceCaption);
-            float elabel = CaptionWidth(_enemyCaption);
+            float enemyBoxW = Mathf.Clamp(inW * 0.24f, 180, EnemyBoxMax);
+            float sourceCaptionW = CaptionWidth(_sourceCaption);
+            float enemyCaptionW = CaptionWidth(_enemyCaption);
 
             // Weapons, Skill and Enemy boxes on one line, each after its caption.
             float bx = SidePad;
             // The Weapons caption, then its box, then the Skill caption and box, each pair
             // advancing bx by its width, a caption gap and a box gap.
-            UiKit.Place(_sourceCaption.rectTransform, bx, BarY, slabel, BarH);
-            bx += slabel + CaptionGap;
+            UiKit.Place(_sourceCaption.rectTransform, bx, BarY, sourceCaptionW, BarH);
+            bx += sourceCaptionW + CaptionGap;
             UiKit.Place(_sourceButton.transform as RectTransform, bx, BarY, SourceBoxW, BarH);
             bx += SourceBoxW + BoxGap;
-            float skillLabel = CaptionWidth(_skillCaption);
-            UiKit.Place(_skillCaption.rectTransform, bx, BarY, skillLabel, BarH);
-            bx += skillLabel + CaptionGap;
+            float skillCaptionW = CaptionWidth(_skillCaption);
+            UiKit.Place(_skillCaption.rectTransform, bx, BarY, skillCaptionW, BarH);
+            bx += skillCaptionW + CaptionGap;
             UiKit.Place(_skillButton.transform as RectTransform, bx, BarY, SkillBoxW, BarH);
             bx += SkillBoxW + BoxGap;
             // On the Armor tab the Weapons and Skill boxes are hidden, and the enemy caption
             // starts where ArmorTab's own part of the bar ends.
             if (_tab == Tab.Armor) bx = ArmorTab.BarEnd;
-            UiKit.Place(_enemyCaption.rectTransform, bx, BarY, elabel, BarH);
-            bx += elabel + CaptionGap;
-            UiKit.Place(_enemyButton.GetComponent<RectTransform>(), bx, BarY, enemy, BarH);
-            bx += enemy + BoxGap;
+            UiKit.Place(_enemyCaption.rectTransform, bx, BarY, enemyCaptionW, BarH);
+            bx += enemyCaptionW + CaptionGap;
+            UiKit.Place(_enemyButton.GetComponent<RectTransform>(), bx, BarY, enemyBoxW, BarH);
+            bx += enemyBoxW + BoxGap;
             // The description takes the rest of the line, at least 40 wide, from 47 down and 42
             // high, a little taller than the bar.
             UiKit.Place(_enemyInfo.rectTransform, bx, 47f, Mathf.Max(40, _w - SidePad - bx), 42);
@@ -2392,17 +2389,17 @@ namespace TomeOfArms
             if (_root == null) return;
             // Screen pixels are divided by the canvas scale to get canvas units.
             float scale = CanvasScale();
-            float farW = Mathf.Clamp(_w + screenDelta.x / scale, MinW, MaxW);
+            float newW = Mathf.Clamp(_w + screenDelta.x / scale, MinW, MaxW);
             // Screen y grows upward, so dragging down, a negative y, makes the window taller.
-            float farH = Mathf.Clamp(_h - screenDelta.y / scale, MinH, MaxH);
+            float newH = Mathf.Clamp(_h - screenDelta.y / scale, MinH, MaxH);
             // Shifting the centre by half the change keeps the top-left corner fixed while the
             // bottom-right follows the pointer.
-            _root.GetComponent<RectTransform>().anchoredPosition += new Vector2((farW - _w) / 2, -(farH - _h) / 2);
+            _root.GetComponent<RectTransform>().anchoredPosition += new Vector2((newW - _w) / 2, -(newH - _h) / 2);
             // A real change on an axis turns that axis's auto-fit off, so the next refresh keeps
             // the dragged size.
-            if (Mathf.Abs(farW - _w) > .01f && TomeOfArmsMod.AutoWidth.Value) TomeOfArmsMod.AutoWidth.Value = false;
-            if (Mathf.Abs(farH - _h) > .01f && TomeOfArmsMod.AutoHeight.Value) TomeOfArmsMod.AutoHeight.Value = false;
-            _w = farW; _h = farH;
+            if (Mathf.Abs(newW - _w) > .01f && TomeOfArmsMod.AutoWidth.Value) TomeOfArmsMod.AutoWidth.Value = false;
+            if (Mathf.Abs(newH - _h) > .01f && TomeOfArmsMod.AutoHeight.Value) TomeOfArmsMod.AutoHeight.Value = false;
+            _w = newW; _h = newH;
             Layout();
         }
 
