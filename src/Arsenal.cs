@@ -265,13 +265,13 @@ internal static class Arsenal
     // What can be worked out about a weapon without standing there
     static WeaponRow Build(Player player, ItemDrop.ItemData item, Foe foe)
     {
-        // worn keeps the weapon as it was given, so row.Item refers to it even when the figures
+        // original keeps the weapon as it was given, so row.Item refers to it even when the figures
         // below are worked out on a re-levelled object.
-        ItemDrop.ItemData worn = item;
+        ItemDrop.ItemData original = item;
         ItemDrop.ItemData.SharedData shared = item.m_shared;
-        Attack chop = shared.m_attack;
+        Attack attack = shared.m_attack;
         // Only the primary attack decides whether a row exists at all.
-        if (chop == null || !DealsDamage(chop)) return null;
+        if (attack == null || !DealsDamage(attack)) return null;
 
         // Work it out at the level asked of it, not the one it carries
         int carried = item.m_quality;
@@ -288,7 +288,7 @@ internal static class Arsenal
         // ammo is worked out on its own damage, and when the combined damage is all zero there is
         // no row.
         ItemDrop.ItemData ammo = FindAmmo(player, item);
-        HitData.DamageTypes raw = DamageOf(item, chop, ammo);
+        HitData.DamageTypes raw = DamageOf(item, attack, ammo);
         if (!raw.HaveDamage()) return null;
 
         WeaponRow row = new WeaponRow();
@@ -297,7 +297,7 @@ internal static class Arsenal
         row.Icon = shared.m_icons != null && shared.m_icons.Length > 0
             ? shared.m_icons[Mathf.Clamp(item.m_variant, 0, shared.m_icons.Length - 1)] : null;
         row.NameKey = shared.m_name;
-        row.Item = worn;
+        row.Item = original;
         row.Quality = item.m_quality;
         row.OwnQuality = carried;
         row.MaxQuality = Mathf.Max(1, shared.m_maxQuality);
@@ -307,76 +307,76 @@ internal static class Arsenal
         row.OwnSkillLevel = player.GetSkillLevel(shared.m_skillType);
         // Example: an attack firing 3 projectiles in 2 bursts counts as 6 per attack.
         // Non-projectile attacks count as 1.
-        row.Projectiles = chop.m_attackType == Attack.AttackType.Projectile
-            ? Mathf.Max(1, chop.m_projectiles) * Mathf.Max(1, chop.m_projectileBursts) : 1;
+        row.Projectiles = attack.m_attackType == Attack.AttackType.Projectile
+            ? Mathf.Max(1, attack.m_projectiles) * Mathf.Max(1, attack.m_projectileBursts) : 1;
 
-        float level0;
+        float overridden;
         // A per-skill override beats the equal level passed to Collect, which in turn beats the
         // player's own level. Skills of type None never take the equal level.
-        row.SkillOverridden = SkillOverride.TryGet(row.Skill, out level0);
+        row.SkillOverridden = SkillOverride.TryGet(row.Skill, out overridden);
         row.SkillEqual = !row.SkillOverridden && _equalSkill >= 0f && row.Skill != Skills.SkillType.None;
-        row.SkillLevel = row.SkillOverridden ? level0 : row.SkillEqual ? _equalSkill : row.OwnSkillLevel;
+        row.SkillLevel = row.SkillOverridden ? overridden : row.SkillEqual ? _equalSkill : row.OwnSkillLevel;
         // Example: skill 50 gives a factor of 0.5, for which SkillRoll yields a roll of 0.55 to
         // 0.85 with a mid of 0.7.
         float factor = SkillFactor(row.Skill, row.SkillLevel);
         SkillRoll(factor, out float lo, out float hi);
         float mid = (lo + hi) * 0.5f;
-        // pace folds in the attack's own multiplier and any health-based bonus, so every figure
+        // attackFactor folds in the attack's own multiplier and any health-based bonus, so every figure
         // below reflects the player's health at the time of the call.
-        float pace = AttackFactor(player, chop);
+        float attackFactor = AttackFactor(player, attack);
 
         // Base is the weapon's unscaled damage without chop and pickaxe. Min and Max resolve the
         // lowest and highest skill rolls against the foe.
         row.Base = Combat(raw);
-        row.Min = Total(Resolve(player, raw, pace * lo, row.Skill, foe, out _, out _));
-        row.Max = Total(Resolve(player, raw, pace * hi, row.Skill, foe, out _, out _));
+        row.Min = Total(Resolve(player, raw, attackFactor * lo, row.Skill, foe, out _, out _));
+        row.Max = Total(Resolve(player, raw, attackFactor * hi, row.Skill, foe, out _, out _));
         // One resolution at the average supplies both the landed figure
         // and the damage as swung, before the foe's resistances.
-        HitData.DamageTypes landed = Resolve(player, raw, pace * mid, row.Skill, foe, out HitData.DamageModifier verdict, out HitData.DamageTypes swung);
+        HitData.DamageTypes landed = Resolve(player, raw, attackFactor * mid, row.Skill, foe, out HitData.DamageModifier verdict, out HitData.DamageTypes swung);
         row.Avg = Total(landed);
         // Skilled uses the swung damage, which is after the skill roll and status effects but
         // before the foe's resistances.
         row.Skilled = Combat(swung);
         // Fire, poison and spirit land over time; the direct share is what
         // is left of the average once they are taken off.
-        float cold = landed.m_fire + landed.m_poison + landed.m_spirit;
+        float overTime = landed.m_fire + landed.m_poison + landed.m_spirit;
         // Example: an average of 100 of which 20 is fire gives a direct share of 0.8. A zero
         // average counts as fully direct.
-        row.DirectShare = row.Avg > 0f ? Mathf.Clamp01((row.Avg - cold) / row.Avg) : 1f;
+        row.DirectShare = row.Avg > 0f ? Mathf.Clamp01((row.Avg - overTime) / row.Avg) : 1f;
         // A hit that lands nothing is reported as Immune, whatever modifier the resolution gave.
         row.Verdict = row.Avg <= 0f ? HitData.DamageModifier.Immune : verdict;
 
         // Projectiles never carry a combo, whatever the data says
-        bool hitsBy = chop.m_attackType != Attack.AttackType.Projectile;
+        bool notProjectile = attack.m_attackType != Attack.AttackType.Projectile;
         // Projectile attacks leave strikes null and add nothing to Strikes. Every later use of
-        // strikes in this method sits behind the same hitsBy test.
-        int[] strikes = hitsBy ? SwingTimes.StrikesPerSwing(item, chop) : null;
-        if (hitsBy) { for (int i = 0; i < strikes.Length; i++) row.Strikes += strikes[i]; }
-        if (chop.m_attackChainLevels > 1 && hitsBy)
+        // strikes in this method sits behind the same notProjectile test.
+        int[] strikes = notProjectile ? SwingTimes.StrikesPerSwing(item, attack) : null;
+        if (notProjectile) { for (int i = 0; i < strikes.Length; i++) row.Strikes += strikes[i]; }
+        if (attack.m_attackChainLevels > 1 && notProjectile)
         {
             // The finisher is the average hit times the last hit's factor.
             // Every other hit is the average one, so the combo's total is the
             // average times the strikes before the last swing, plus the
             // finisher for each strike of the last swing.
-            float chance = chop.m_attackType == Attack.AttackType.Area
-                ? Mathf.Max(1f, chop.m_lastChainDamageMultiplier)
+            float lastHitFactor = attack.m_attackType == Attack.AttackType.Area
+                ? Mathf.Max(1f, attack.m_lastChainDamageMultiplier)
                 : 2f;
-            row.ChainHits = chop.m_attackChainLevels;
-            row.LastHitFactor = chance;
+            row.ChainHits = attack.m_attackChainLevels;
+            row.LastHitFactor = lastHitFactor;
             // The finisher goes through Resolve with the roll scaled by the factor, so armour and
             // difficulty act on it as on a real hit instead of multiplying Avg. Area attacks use
             // their own last-hit multiplier, at least 1, and every other combo uses 2.
-            row.Finisher = Total(Resolve(player, raw, pace * mid * chance, row.Skill, foe, out _, out _));
-            int text = strikes[strikes.Length - 1];
+            row.Finisher = Total(Resolve(player, raw, attackFactor * mid * lastHitFactor, row.Skill, foe, out _, out _));
+            int lastSwingStrikes = strikes[strikes.Length - 1];
             // Example: strikes {1,1,2}, an Avg of 30 and a finisher of 60 give Strikes 4 and a
             // Combo of 30 × 2 + 60 × 2 = 180. ComboAvg is then 180 / max(3, 4) = 45.
-            row.Combo = row.Avg * (row.Strikes - text) + row.Finisher * text;
+            row.Combo = row.Avg * (row.Strikes - lastSwingStrikes) + row.Finisher * lastSwingStrikes;
             row.ComboAvg = row.Combo / Mathf.Max(1, Mathf.Max(row.ChainHits, row.Strikes));
         }
 
         // What one swing is worth: a combo's total, or every projectile and
         // strike of an ordinary attack, spread over the chain's levels.
-        int levels = Mathf.Max(1, chop.m_attackChainLevels);
+        int levels = Mathf.Max(1, attack.m_attackChainLevels);
         // Dividing by the levels gives one swing's share. Example: the combo above over 3 levels
         // gives 60, and a single-level attack with 1 strike and 1 projectile gives Avg.
         row.PerAttack = (row.ChainHits > 1 ? row.Combo : row.Avg * row.Projectiles * Mathf.Max(levels, row.Strikes)) / levels;
@@ -420,8 +420,8 @@ internal static class Arsenal
 
         // Damage per point of what the swing costs: stamina where it takes
         // any, else eitr.
-        row.Stamina = StaminaCost(player, chop, factor);
-        row.Eitr = EitrCost(chop, factor);
+        row.Stamina = StaminaCost(player, attack, factor);
+        row.Eitr = EitrCost(attack, factor);
         // Eitr is only the divisor when the swing takes no stamina. Example: an Avg of 30 from one
         // projectile at 12 stamina gives 2.5 damage per stamina.
         float resource = row.Stamina > 0f ? row.Stamina : row.Eitr;
@@ -439,7 +439,7 @@ internal static class Arsenal
             foreach (WeakSpotInfo spot in foe.WeakSpots)
             {
                 // Each weak spot's modifiers stand in for the foe's own, at the same average roll.
-                float rolled = Total(Resolve(player, raw, pace * mid, row.Skill, foe, out _, out _, spot.Mods));
+                float rolled = Total(Resolve(player, raw, attackFactor * mid, row.Skill, foe, out _, out _, spot.Mods));
                 row.WeakSpotLines.Add(foe.WeakSpots.Count > 1
                     ? "Weak spot (" + spot.Name + "): avg " + Number(rolled)
                     : "Weak spot: avg " + Number(rolled));
@@ -447,7 +447,7 @@ internal static class Arsenal
         }
 
         // How fast it is wielded, and what that is worth
-        Pace(row, item, chop, factor);
+        Pace(row, item, attack, factor);
 
         // What the player has actually scored with it
         Recorded(row, item, foe);
@@ -539,7 +539,7 @@ internal static class Arsenal
     static void Pace(WeaponRow row, ItemDrop.ItemData item, Attack attack, float skillFactor)
     {
         int levels = Mathf.Max(1, attack.m_attackChainLevels);
-        bool hitsBy = attack.m_attackType != Attack.AttackType.Projectile;
+        bool notProjectile = attack.m_attackType != Attack.AttackType.Projectile;
         SwingTimes.Cycle cycle = SwingTimes.CycleOf(item, attack, skillFactor);
         // A cycle with no hitting time counts as not timed.
         if (cycle != null && cycle.Hitting > 0f)
@@ -553,15 +553,15 @@ internal static class Arsenal
             row.AttackRate = levels / cycle.Hitting;
             CultureInfo inv = CultureInfo.InvariantCulture;
             string hitting = cycle.Hitting.ToString("0.00", inv);
-            if (hitsBy)
+            if (notProjectile)
             {
                 List<string> airs = new List<string>(cycle.Air.Length);
-                foreach (float text in cycle.Air)
-                    if (text > 0f) airs.Add(text.ToString("0.00", inv));
+                foreach (float air in cycle.Air)
+                    if (air > 0f) airs.Add(air.ToString("0.00", inv));
                 // Airborne times are only shown when every one of them is positive.
-                string deal = airs.Count == cycle.Air.Length ? " (air " + string.Join(" + ", airs.ToArray()) + ")" : "";
+                string airNote = airs.Count == cycle.Air.Length ? " (air " + string.Join(" + ", airs.ToArray()) + ")" : "";
                 // Cycles that were not measured are marked as approximate.
-                row.SwingNote = (levels > 1 ? "Combo" : "Swing") + " " + (cycle.Measured ? "" : "about ") + hitting + " s" + deal;
+                row.SwingNote = (levels > 1 ? "Combo" : "Swing") + " " + (cycle.Measured ? "" : "about ") + hitting + " s" + airNote;
             }
             else row.SwingNote = "A shot every " + hitting + " s";
             // A cycle backed by fewer than five timings is flagged.
@@ -582,21 +582,21 @@ internal static class Arsenal
     {
         bool launched = secondary.m_attackType == Attack.AttackType.Projectile;
         int levels = Mathf.Max(1, secondary.m_attackChainLevels);
-        // mouthfuls counts the hits per cycle, weighting a combo's last-swing strikes by the
+        // hitsPerCycle counts the hits, weighting a combo's last-swing strikes by the
         // finisher factor. Example: 2 projectiles in 1 burst over 1 level gives 2, and melee
         // strikes {1,1,1} with a factor of 2 give 3 + 1 = 4.
-        float mouthfuls = launched
+        float hitsPerCycle = launched
             ? Mathf.Max(1, secondary.m_projectiles) * Mathf.Max(1, secondary.m_projectileBursts) * levels
             : 0;
         if (!launched)
         {
             int[] strikes = SwingTimes.StrikesPerSwing(item, secondary);
-            foreach (int text in strikes) mouthfuls += text;
+            foreach (int swingStrikes in strikes) hitsPerCycle += swingStrikes;
             if (levels > 1)
             {
-                float chance = secondary.m_attackType == Attack.AttackType.Area
+                float lastHitFactor = secondary.m_attackType == Attack.AttackType.Area
                     ? Mathf.Max(1f, secondary.m_lastChainDamageMultiplier) : 2f;
-                mouthfuls += strikes[strikes.Length - 1] * (chance - 1f);
+                hitsPerCycle += strikes[strikes.Length - 1] * (lastHitFactor - 1f);
             }
         }
         SwingTimes.Cycle cycle = SwingTimes.CycleOf(item, secondary, skillFactor);
@@ -607,11 +607,11 @@ internal static class Arsenal
         }
         // Secondary is one average hit, so its DPS is that hit times the weighted count, divided
         // by the hitting time.
-        row.SecondaryDps = row.Secondary * mouthfuls / cycle.Hitting;
+        row.SecondaryDps = row.Secondary * hitsPerCycle / cycle.Hitting;
         string hitting = cycle.Hitting.ToString("0.00", CultureInfo.InvariantCulture);
         // The hit count is only shown when above one, with a margin for rounding.
         row.SecondaryNote = "Secondary " + (!launched && !cycle.Measured ? "about " : "") + hitting + " s"
-            + (mouthfuls > 1.01f ? ", " + Number(mouthfuls) + " hits" : "")
+            + (hitsPerCycle > 1.01f ? ", " + Number(hitsPerCycle) + " hits" : "")
             + ", DPS " + Number(row.SecondaryDps);
         if (cycle.Fewest < 5) row.SecondaryNote += ", few timings yet";
     }
