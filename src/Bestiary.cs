@@ -315,10 +315,10 @@ namespace TomeOfArms
                     string key = nameKey + "|" + Signature(candidate.Mods);
                     if (forms.TryGetValue(key, out Foe kept))
                     {
-                        // When Standard prefers the candidate, it takes the kept row's place in
+                        // When Prefers picks the candidate, it takes the kept row's place in
                         // the list instead of being appended, and Repoint moves every prefab that
                         // pointed at the old form over to it.
-                        if (Standard(candidate, kept))
+                        if (Prefers(candidate, kept))
                         {
                             if (candidate.WeakSpots.Count == 0)
                             {
@@ -453,13 +453,13 @@ namespace TomeOfArms
         /// PlainsMonsters form at rank 5, and a faction with no biome ranks 99 and loses to any
         /// that has one.
         /// </summary>
-        private static bool Standard(Foe candidate, Foe kept)
+        private static bool Prefers(Foe candidate, Foe kept)
         {
-            int here  = BiomeRank(BiomeFromFaction(candidate.Faction));
-            int there = BiomeRank(BiomeFromFaction(kept.Faction));
-            if (here != there)
+            int candidateRank = BiomeRank(BiomeFromFaction(candidate.Faction));
+            int keptRank = BiomeRank(BiomeFromFaction(kept.Faction));
+            if (candidateRank != keptRank)
             {
-                return here < there;
+                return candidateRank < keptRank;
             }
 
             return candidate.Health > kept.Health;
@@ -646,7 +646,7 @@ namespace TomeOfArms
         }
 
         /// <summary>
-        /// A first guess of biome from faction, used for ranking in Standard, for the starting
+        /// A first guess of biome from faction, used for ranking in Prefers, for the starting
         /// Biomes and as the fallback home; a faction not listed gives None.
         /// </summary>
         private static Heightmap.Biome BiomeFromFaction(Character.Faction faction)
@@ -709,13 +709,13 @@ namespace TomeOfArms
                 return Heightmap.Biome.Plains;
             }
 
-            Heightmap.Biome seen = AlsoFoundIn(foe.NameKey);
-            if (seen != Heightmap.Biome.None)
+            Heightmap.Biome alsoFoundIn = AlsoFoundIn(foe.NameKey);
+            if (alsoFoundIn != Heightmap.Biome.None)
             {
-                return seen;
+                return alsoFoundIn;
             }
 
-            Heightmap.Biome broadcast = BiomeFromFaction(foe.Faction);
+            Heightmap.Biome factionBiome = BiomeFromFaction(foe.Faction);
 
             // Spawns that need no key or event say more than those that do.
             Heightmap.Biome bands = foe.Ungated != Heightmap.Biome.None ? foe.Ungated : foe.Gated;
@@ -723,15 +723,15 @@ namespace TomeOfArms
             // merged.
             if (bands == Heightmap.Biome.None)
             {
-                return broadcast;
+                return factionBiome;
             }
 
             // One-biome factions keep their own biome when the spawn tables name it.
-            if (OneBiomeFaction(foe.Faction) && (bands & broadcast) != 0)
+            if (OneBiomeFaction(foe.Faction) && (bands & factionBiome) != 0)
             {
                 // For example a PlainsMonsters foe spawning in Meadows and Plains keeps Plains
                 // instead of taking the earlier Meadows.
-                return broadcast;
+                return factionBiome;
             }
 
             // Otherwise the earliest biome it spawns in.
@@ -745,7 +745,7 @@ namespace TomeOfArms
                 }
             }
 
-            return broadcast;
+            return factionBiome;
         }
 
         /// <summary>
@@ -889,7 +889,7 @@ namespace TomeOfArms
             foreach (var pair in Described)
             {
                 // Chop and pickaxe are only named where the foe is weak to them.
-                bool physical = pair.Key == HitData.DamageType.Chop || pair.Key == HitData.DamageType.Pickaxe;
+                bool chopOrPickaxe = pair.Key == HitData.DamageType.Chop || pair.Key == HitData.DamageType.Pickaxe;
 
                 // A Normal modifier or any other value not listed adds nothing; plain Weak and
                 // Resistant are shown without a factor, the rest with one.
@@ -906,26 +906,26 @@ namespace TomeOfArms
                         break;
                     case HitData.DamageModifier.SlightlyResistant:
                         // Chop and pickaxe resistance or immunity is left off the lists.
-                        if (!physical)
+                        if (!chopOrPickaxe)
                         {
                             Append(resists, pair.Value + " ×0.75");
                         }
                         break;
                     case HitData.DamageModifier.Resistant:
-                        if (!physical)
+                        if (!chopOrPickaxe)
                         {
                             Append(resists, pair.Value);
                         }
                         break;
                     case HitData.DamageModifier.VeryResistant:
-                        if (!physical)
+                        if (!chopOrPickaxe)
                         {
                             Append(resists, pair.Value + " ×0.25");
                         }
                         break;
                     case HitData.DamageModifier.Immune:
                     case HitData.DamageModifier.Ignore:
-                        if (!physical)
+                        if (!chopOrPickaxe)
                         {
                             Append(immune, pair.Value);
                         }
@@ -1004,7 +1004,7 @@ namespace TomeOfArms
 
             foreach (var pair in Described)
             {
-                bool physical = pair.Key == HitData.DamageType.Chop || pair.Key == HitData.DamageType.Pickaxe;
+                bool chopOrPickaxe = pair.Key == HitData.DamageType.Chop || pair.Key == HitData.DamageType.Pickaxe;
                 // Capitalises the first letter of the lower-case name, so blunt becomes Blunt.
                 string name = char.ToUpperInvariant(pair.Value[0]) + pair.Value.Substring(1);
 
@@ -1020,19 +1020,19 @@ namespace TomeOfArms
                         Append(sweak, name + " ×2");
                         break;
                     case HitData.DamageModifier.SlightlyResistant:
-                        if (!physical) Append(sresists, name + " ×0.75");
+                        if (!chopOrPickaxe) Append(sresists, name + " ×0.75");
                         break;
                     case HitData.DamageModifier.Resistant:
-                        if (!physical) Append(sresists, name);
+                        if (!chopOrPickaxe) Append(sresists, name);
                         break;
                     case HitData.DamageModifier.VeryResistant:
                         // Unlike Describe, very resistant types go to their own list and carry no
                         // factor text.
-                        if (!physical) Append(sveryResists, name);
+                        if (!chopOrPickaxe) Append(sveryResists, name);
                         break;
                     case HitData.DamageModifier.Immune:
                     case HitData.DamageModifier.Ignore:
-                        if (!physical) Append(simmune, name);
+                        if (!chopOrPickaxe) Append(simmune, name);
                         break;
                 }
             }
@@ -1222,7 +1222,7 @@ namespace TomeOfArms
             HitData.DamageTypes damage = default;
 
             // Whether the hit itself deals the weapon's damage, or only what it spawns does.
-            bool thisBecomesAThing = true;
+            bool directCounts = true;
 
             // A projectile attack is judged by its projectile object: a Projectile that spawns
             // something on hit, or else an Aoe. A Projectile that spawns nothing adds nothing
@@ -1241,7 +1241,7 @@ namespace TomeOfArms
                         // dropped and only the spawned damage remains.
                         if (projectile.m_onlySpawnedProjectilesDealDamage)
                         {
-                            thisBecomesAThing = false;
+                            directCounts = false;
                         }
 
                         // The spawned thing is handed the direct damage when the projectile passes
@@ -1253,7 +1253,7 @@ namespace TomeOfArms
                 else if (aoe != null)
                 {
                     // An area deals its own damage, or the weapon's where it takes the attack's settings.
-                    thisBecomesAThing = false;
+                    directCounts = false;
 
                     Most(ref damage, aoe.m_useAttackSettings ? direct : aoe.m_damage);
                 }
@@ -1267,7 +1267,7 @@ namespace TomeOfArms
             // Whatever the attack spawns when it triggers.
             Most(ref damage, Spawned(attack.m_spawnOnTrigger, false, direct));
 
-            if (thisBecomesAThing)
+            if (directCounts)
             {
                 // Sources are combined by Most, a per-type maximum rather than a sum: direct blunt
                 // 20 with a spawned fire 30 and blunt 10 gives blunt 20 and fire 30.
@@ -1355,7 +1355,7 @@ namespace TomeOfArms
         private static string Signature(HitData.DamageTypes d)
         {
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < DamageLog.TypeCount; i++)
             {
                 sb.Append(Mathf.RoundToInt(DamageLog.TypeAt(d, i) * 10f)).Append(',');
             }
@@ -1409,7 +1409,7 @@ namespace TomeOfArms
         {
             List<KeyValuePair<string, float>> parts = new List<KeyValuePair<string, float>>();
 
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < DamageLog.TypeCount; i++)
             {
                 // Chop and pickaxe.
                 if (i == 3 || i == 4)
