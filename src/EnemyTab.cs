@@ -242,19 +242,19 @@ namespace TomeOfArms
         internal static void Layout(float w, float h)
         {
             if (_caption == null) return;
-            float x = 30f;
-            float bw = CaptionWidth(_caption);
-            float kw = CaptionWidth(_biomeCaption);
-            UiKit.Place(_biomeCaption.rectTransform, x, 54f, kw, 28f);
-            x += kw + CaptionGap;
-            UiKit.Place(_biomeButton.transform as RectTransform, x, 54f, BiomeW, 28f);
+            float x = TomePanel.SidePad;
+            float weaponCaptionW = CaptionWidth(_caption);
+            float biomeCaptionW = CaptionWidth(_biomeCaption);
+            UiKit.Place(_biomeCaption.rectTransform, x, TomePanel.BarY, biomeCaptionW, TomePanel.BarH);
+            x += biomeCaptionW + CaptionGap;
+            UiKit.Place(_biomeButton.transform as RectTransform, x, TomePanel.BarY, BiomeW, TomePanel.BarH);
             x += BiomeW + BoxGap;
-            UiKit.Place(_caption.rectTransform, x, 54f, bw, 28f);
-            x += bw + CaptionGap;
-            UiKit.Place(_button.transform as RectTransform, x, 54f, ButtonW, 28f);
+            UiKit.Place(_caption.rectTransform, x, TomePanel.BarY, weaponCaptionW, TomePanel.BarH);
+            x += weaponCaptionW + CaptionGap;
+            UiKit.Place(_button.transform as RectTransform, x, TomePanel.BarY, ButtonW, TomePanel.BarH);
             x += ButtonW + BoxGap;
             // The note never shrinks below 40 even when the panel is too narrow for it.
-            UiKit.Place(_note.rectTransform, x, 54f, Mathf.Max(40f, w - 30f - x), 28f);
+            UiKit.Place(_note.rectTransform, x, TomePanel.BarY, Mathf.Max(40f, w - TomePanel.SidePad - x), TomePanel.BarH);
             _grid.Place(w, h);
         }
 
@@ -418,8 +418,7 @@ namespace TomeOfArms
         {
             if (string.IsNullOrEmpty(choice)) return true;
             if (choice == "Bosses") return foe.Boss;
-            int unused;
-            return !foe.Dummy && Bestiary.BiomeName(Bestiary.ListedBiome(foe), out unused) == choice;
+            return !foe.Dummy && Bestiary.BiomeName(Bestiary.ListedBiome(foe), out _) == choice;
         }
 
         /// <summary>
@@ -471,11 +470,7 @@ namespace TomeOfArms
             if (!BoxMenu.Open(_biomeButton)) return;
             BoxMenu.Row("All", chosen.Length == 0, () => PickBiome(""), null);
             foreach (string name in BiomeChoices(all))
-            {
-                // Each row's callback captures its own biome name.
-                string picked = name;
-                BoxMenu.Row(name, name == chosen, () => PickBiome(picked), null);
-            }
+                BoxMenu.Row(name, name == chosen, () => PickBiome(name), null);
             BoxMenu.Size(190f);
         }
 
