@@ -206,13 +206,13 @@ namespace TomeOfArms
         {
             if (_caption == null) return;
 
-            float at = 30f;
+            float at = TomePanel.SidePad;
 
             float wide = CaptionWidth();
-            UiKit.Place(_caption.rectTransform, at, 54f, wide, 28f);
+            UiKit.Place(_caption.rectTransform, at, TomePanel.BarY, wide, TomePanel.BarH);
             at += wide + CaptionGap;
 
-            UiKit.Place((RectTransform)_button.transform, at, 54f, BoxW, 28f);
+            UiKit.Place((RectTransform)_button.transform, at, TomePanel.BarY, BoxW, TomePanel.BarH);
             // With a caption 44 wide, the box starts at 30 + 44 + 6 = 80, and BarEnd is 80 + 170 +
             // 14 = 264.
             BarEnd = at + BoxW + BoxGap;
@@ -228,7 +228,7 @@ namespace TomeOfArms
 
             // The width is what is left of w after a right margin of 30, and never less than 40.
             // With w = 600, at = 400 gives 170, while at = 580 gives 40.
-            UiKit.Place(_note.rectTransform, at, 54f, Mathf.Max(40f, w - 30f - at), 28f);
+            UiKit.Place(_note.rectTransform, at, TomePanel.BarY, Mathf.Max(40f, w - TomePanel.SidePad - at), TomePanel.BarH);
         }
 
         /// What the box calls it.
@@ -237,15 +237,15 @@ namespace TomeOfArms
             // Tries a kind name first, then "Nearby" and "All" ignoring case, and treats anything
             // else as "Carried". It always returns the exact spelling, so the plain == comparisons
             // in Refresh and ToggleMenu match.
-            string Saved = TomeOfArmsMod.ArmorList.Value ?? "";
+            string saved = TomeOfArmsMod.ArmorList.Value ?? "";
 
-            Wardrobe.Kind Kind = Wardrobe.FindKind(Saved);
-            if (Kind != null) return Kind.Name;
+            Wardrobe.Kind kind = Wardrobe.FindKind(saved);
+            if (kind != null) return kind.Name;
 
-            if (string.Equals(Saved, "Nearby", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(saved, "Nearby", StringComparison.OrdinalIgnoreCase))
                 return "Nearby";
 
-            if (string.Equals(Saved, "All", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(saved, "All", StringComparison.OrdinalIgnoreCase))
                 return "All";
 
             return "Carried";
@@ -258,51 +258,51 @@ namespace TomeOfArms
             // Only the player is required; foe may be null and is passed on as it is.
             if (_caption == null || player == null) return;
 
-            string What = Shown();
+            string shown = Shown();
 
             // Collect refills the grid's own row list for the chosen list.
-            Wardrobe.Collect(player, foe, _grid.Rows, What);
+            Wardrobe.Collect(player, foe, _grid.Rows, shown);
 
-            _label.text = What;
+            _label.text = shown;
             // Note reads Wardrobe's worn-armor and hardest-hit figures, so it is built after
             // Collect.
             _note.text  = Note(foe);
 
-            _grid.SetEmptyText(What == "Carried" ? "You are not carrying any armor."
+            _grid.SetEmptyText(shown == "Carried" ? "You are not carrying any armor."
                                                  : "No armor to list.");
 
             _grid.Render();
 
-            float Height;
+            float preferred;
             // When Fit gives no height, the window is left as it is.
-            if (!_grid.Fit(out Height)) return;
+            if (!_grid.Fit(out preferred)) return;
 
             // The bar's width: the caption, the box, the enemy's box and
             // the note.
-            float Width = 60f + CaptionWidth() + CaptionGap + BoxW + BoxGap + TomePanel.EnemyBoxSpan + _note.GetPreferredValues(_note.text, 0f, 0f).x + 4f;
+            float fixedW = 60f + CaptionWidth() + CaptionGap + BoxW + BoxGap + TomePanel.EnemyBoxSpan + _note.GetPreferredValues(_note.text, 0f, 0f).x + 4f;
             // The width adds up the bar's pieces with 60 of margin and 4 of slack. A 44 caption, a
             // 120 enemy span and a 300 note give 60 + 44 + 6 + 170 + 14 + 120 + 300 + 4 = 718.
-            TomePanel.FitWindow(Height, Width, _grid.Rows.Count);
+            TomePanel.FitWindow(preferred, fixedW, _grid.Rows.Count);
         }
 
         /// The note's words, for `Refresh` — the worn armor and,
         /// against a foe, what its hardest hit does to it.
         private static string Note(Foe foe)
         {
-            StringBuilder S = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
 
             // Every form of the note starts with the worn armor figure.
-            S.Append("Wearing ").Append(Arsenal.Number(Wardrobe.WornArmor)).Append(" armor");
+            sb.Append("Wearing ").Append(Arsenal.Number(Wardrobe.WornArmor)).Append(" armor");
 
             if (foe == null)
-                return S.Append("  ·  pick an enemy to see what its hardest hit does to you").ToString();
+                return sb.Append("  ·  pick an enemy to see what its hardest hit does to you").ToString();
 
             // A negative WornTaken is read as the foe having no attacks.
-            if (Wardrobe.WornTaken < 0f) return S.Append("  ·  ").Append(foe.Name).Append(" has no attacks").ToString();
+            if (Wardrobe.WornTaken < 0f) return sb.Append("  ·  ").Append(foe.Name).Append(" has no attacks").ToString();
 
             // Otherwise the note gives the hardest hit's name and raw figure, then, after the
             // arrow, the figure for the worn armor.
-            return S.Append("  ·  ").Append(Wardrobe.HardestName).Append(' ').Append(Arsenal.Number(Wardrobe.HardestRaw)).Append(" → ").Append(Arsenal.Number(Wardrobe.WornTaken)).ToString();
+            return sb.Append("  ·  ").Append(Wardrobe.HardestName).Append(' ').Append(Arsenal.Number(Wardrobe.HardestRaw)).Append(" → ").Append(Arsenal.Number(Wardrobe.WornTaken)).ToString();
         }
 
         private static void ToggleMenu()
@@ -314,18 +314,18 @@ namespace TomeOfArms
             if (!BoxMenu.Open(_button)) return;
 
             // A row is ticked when its name matches the current choice exactly.
-            string Were = Shown();
+            string current = Shown();
 
-            BoxMenu.Row("Carried",    Were == "Carried",    () => Pick("Carried"),    "The armor, shields and accessories in your inventory.");
-            BoxMenu.Row("Nearby",     Were == "Nearby",     () => Pick("Nearby"),     "Your inventory, and what is in chests near you.");
-            BoxMenu.Row("All",        Were == "All",        () => Pick("All"),        "Every piece that can be made.");
+            BoxMenu.Row("Carried",    current == "Carried",    () => Pick("Carried"),    "The armor, shields and accessories in your inventory.");
+            BoxMenu.Row("Nearby",     current == "Nearby",     () => Pick("Nearby"),     "Your inventory, and what is in chests near you.");
+            BoxMenu.Row("All",        current == "All",        () => Pick("All"),        "Every piece that can be made.");
             BoxMenu.Rule();
 
-            foreach (Wardrobe.Kind Kind in Wardrobe.Kinds)
+            foreach (Wardrobe.Kind kind in Wardrobe.Kinds)
             {
                 // The name is copied into a local so that each row's callback picks its own kind.
-                string Name = Kind.Name;
-                BoxMenu.Row(Name, Were == Name, () => Pick(Name), "Every one of this kind that can be made, whether or not you have it.");
+                string name = kind.Name;
+                BoxMenu.Row(name, current == name, () => Pick(name), "Every one of this kind that can be made, whether or not you have it.");
             }
 
             // The menu is sized only after all of its rows are added.
