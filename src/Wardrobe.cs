@@ -141,8 +141,7 @@ namespace TomeOfArms
                     continue;
                 }
                 ItemDrop.ItemData data = recipe.m_item.m_itemData;
-                ArmorSlot slot;
-                if (!SlotOf(data, out slot) || string.IsNullOrEmpty(data.m_shared.m_name) || !seen.Add(data.m_shared.m_name))
+                if (!SlotOf(data, out _) || string.IsNullOrEmpty(data.m_shared.m_name) || !seen.Add(data.m_shared.m_name))
                 {
                     continue;
                 }
@@ -183,8 +182,7 @@ namespace TomeOfArms
                 }
                 foreach (ItemDrop.ItemData data in inv.GetAllItems())
                 {
-                    ArmorSlot slot;
-                    if (SlotOf(data, out slot))
+                    if (SlotOf(data, out _))
                     {
                         _stored.Add(data);
                     }
@@ -492,8 +490,8 @@ namespace TomeOfArms
             Kind kind = FindKind(shown);
             // A kind name or All gives carried, stored and craftable pieces; Nearby gives carried
             // and stored pieces. Only a kind name filters by slot.
-            bool isKind = kind != null || string.Equals(shown, All, StringComparison.OrdinalIgnoreCase);
-            bool reach = isKind || string.Equals(shown, Nearby, StringComparison.OrdinalIgnoreCase);
+            bool listCraftable = kind != null || string.Equals(shown, All, StringComparison.OrdinalIgnoreCase);
+            bool listStored = listCraftable || string.Equals(shown, Nearby, StringComparison.OrdinalIgnoreCase);
             Outfit outfit = Dressed(player);
             HitData.DamageModifiers mods;
             float armor;
@@ -514,10 +512,9 @@ namespace TomeOfArms
                 }
                 if (outfit.Blocker != null)
                 {
-                    FoeAttack blockedWhich;
                     // The same worn outfit, but blocking with the worn blocker at its own block
                     // power.
-                    wornBlocked = Hardest(foe, outfit.Scale, mods, armor, outfit.Blocker, BlockPower(outfit.Blocker, outfit.BlockSkill), out blockedWhich);
+                    wornBlocked = Hardest(foe, outfit.Scale, mods, armor, outfit.Blocker, BlockPower(outfit.Blocker, outfit.BlockSkill), out _);
                 }
             }
             // One row per piece, quality and world level.
@@ -530,7 +527,7 @@ namespace TomeOfArms
             {
                 Offer(player, foe, outfit, wornBlocked, item, WeaponOrigin.Carried, kind, into, seen, named);
             }
-            if (reach)
+            if (listStored)
             {
                 foreach (ItemDrop.ItemData item in Stored())
                 {
@@ -538,7 +535,7 @@ namespace TomeOfArms
                 }
             }
             // Craftable pieces, when a kind or everything is shown.
-            if (isKind)
+            if (listCraftable)
             {
                 foreach (ItemDrop made in Craftable())
                 {
@@ -648,13 +645,12 @@ namespace TomeOfArms
             // A worn piece is measured as already on. Any other piece replaces whatever sits in
             // its slot.
             Guard(player, outfit, worn ? null : item, slot, out mods, out armor);
-            FoeAttack hardestWhich = null;
             if (foe != null)
             {
                 // Only a shield row lands attacks as blocked, at its own block power.
                 bool blocking = slot == ArmorSlot.Shield;
                 row.Taken = Hardest(foe, outfit.Scale, mods, armor, blocking ? item : null,
-                    blocking ? row.Block : 0f, out hardestWhich);
+                    blocking ? row.Block : 0f, out _);
                 // A shield is compared with the worn blocker blocking, anything else with the dressed character.
                 float wornTaken = blocking && wornBlocked >= 0f ? wornBlocked : WornTaken;
                 if (row.Taken >= 0f && wornTaken >= 0f && !worn)
@@ -938,10 +934,9 @@ namespace TomeOfArms
                 // What the foe's hardest hit does when parried.
                 if (blocking && row.Parry > 0f)
                 {
-                    FoeAttack parrywhich;
                     // A parry is computed like a block, with the parry value as block power. Max
                     // keeps the shown figure from going below zero.
-                    float parried = Hardest(foe, outfit.Scale, mods, armor, row.Item, row.Parry, out parrywhich);
+                    float parried = Hardest(foe, outfit.Scale, mods, armor, row.Item, row.Parry, out _);
                     sb.Append('\n').Append(Soft).Append("Parried, its hardest hit does ").Append(Arsenal.Number(Mathf.Max(0f, parried))).Append(".</color>");
                 }
                 sb.Append('\n').Append(Soft).Append("At no stars. A star adds half again before armor.</color>");
