@@ -61,7 +61,7 @@ namespace TomeOfArms
         {
             // Attacks that failed to start, and attacks by anyone but the local player, are never
             // timed.
-            if (!__result || (object)weapon == null || character == null || character != Player.m_localPlayer)
+            if (!__result || weapon == null || character == null || character != Player.m_localPlayer)
                 return;
             try
             {

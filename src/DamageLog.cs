@@ -392,10 +392,10 @@ namespace TomeOfArms
         // that level, or 1 when there is none.
         internal static float RollAt(Skills.SkillType skill, float level)
         {
-            float wlow, whigh;
-            Arsenal.SkillRoll(Arsenal.SkillFactor(skill, level), out wlow, out whigh);
+            float lo, hi;
+            Arsenal.SkillRoll(Arsenal.SkillFactor(skill, level), out lo, out hi);
             // The midpoint of the range; a range of 0.8 to 1.0 gives 0.9.
-            float roll = (wlow + whigh) * 0.5f;
+            float roll = (lo + hi) * 0.5f;
             // A midpoint at or below 0.01 becomes 1, so Landed never divides by a value near zero.
             return roll > 0.01f ? roll : 1f;
         }
@@ -494,7 +494,7 @@ namespace TomeOfArms
 
                 // Divided by the roll: 45 damage struck at a roll of 0.9 is recorded as 50.
                 Credit(_hitWeapon, creature, lost / _hitRoll, true, backstabTime != _hitBackstabTime,
-                    hit != null ? (HitData.DamageTypes?)hit.m_damage : null, _hitRoll);
+                    hit != null ? hit.m_damage : null, _hitRoll);
                 return;
             }
 
@@ -623,7 +623,6 @@ namespace TomeOfArms
 
             try
             {
-                var inv = CultureInfo.InvariantCulture;
                 var sb = new StringBuilder();
                 // Load rejects a file whose first line is not exactly this mark.
                 sb.Append(FormatMark).Append('\n');

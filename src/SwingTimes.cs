@@ -155,9 +155,9 @@ namespace TomeOfArms
                 // For example, a bow Start at 10.0 followed by the next at 11.8 gives 1.8. With
                 // 1.2 of skill-dependent draw, 0.6 is kept. The floor of 0.05 stops a result from
                 // reaching zero, which would read as "none".
-                float value = now - _lastTime;
-                if (value >= Shortest && value <= Longest)
-                    Keep(key, chain, _lastLevel, Mathf.Max(0.05f, value - SkillSeconds(attack, skillFactor)), _freezes > 0);
+                float gap = now - _lastTime;
+                if (gap >= Shortest && gap <= Longest)
+                    Keep(key, chain, _lastLevel, Mathf.Max(0.05f, gap - SkillSeconds(attack, skillFactor)), _freezes > 0);
             }
 
             // This swing now becomes the previous one. Clearing _freezes means later freezes are
@@ -174,7 +174,7 @@ namespace TomeOfArms
             _striking = new Striking { Attack = attack, Key = key, Chain = chain, Level = level, Start = now };
             // The unarmed item is read from the player's unarmed weapon, and is null when there is
             // none. Only swings with some other item are recorded with UsedWeapons.
-            ItemDrop.ItemData unarmed = player.m_unarmedWeapon == null ? (ItemDrop.ItemData) null : player.m_unarmedWeapon.m_itemData;
+            ItemDrop.ItemData unarmed = player.m_unarmedWeapon == null ? null : player.m_unarmedWeapon.m_itemData;
             if (weapon != unarmed)
                 UsedWeapons.Note(weapon);
             // The damage log receives this swing's timed length, which is 0 if untimed. The flag
