@@ -60,9 +60,9 @@ internal static class BoxMenu
         var img = box.GetComponent<Image>();
         img.color = ButtonOff;
         img.raycastTarget = true;
-        var sh = box.AddComponent<Outline>();
-        sh.effectColor = new Color(0.75f, 0.62f, 0.40f, 0.55f);
-        sh.effectDistance = new Vector2(1f, -1f);
+        var outline = box.AddComponent<Outline>();
+        outline.effectColor = new Color(0.75f, 0.62f, 0.40f, 0.55f);
+        outline.effectDistance = new Vector2(1f, -1f);
         var hov = box.GetComponent<Hover>();
         hov.OnHoverChanged = on =>
         {

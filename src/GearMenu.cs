@@ -78,16 +78,16 @@ namespace TomeOfArms
             // 8 per rule, then 6 of bottom padding.
             float top = 8f;
             foreach (TomeOfArmsMod.WeaponType type in TomeOfArmsMod.WeaponTypes)
-                top = Toggle(rt, top, "Include " + type.Name.ToLowerInvariant(), type.Include);
-            top = Toggle(rt, top, "Include other weapons", TomeOfArmsMod.IncludeOther);
+                top = ToggleRow(rt, top, "Include " + type.Name.ToLowerInvariant(), type.Include);
+            top = ToggleRow(rt, top, "Include other weapons", TomeOfArmsMod.IncludeOther);
             top = Rule(rt, top);
-            top = Toggle(rt, top, "Include fists", TomeOfArmsMod.IncludeFists);
-            top = Toggle(rt, top, "Include grappling hook", TomeOfArmsMod.IncludeGrapplingHook);
-            top = Toggle(rt, top, "Include butcher knife", TomeOfArmsMod.IncludeButcherKnife);
+            top = ToggleRow(rt, top, "Include fists", TomeOfArmsMod.IncludeFists);
+            top = ToggleRow(rt, top, "Include grappling hook", TomeOfArmsMod.IncludeGrapplingHook);
+            top = ToggleRow(rt, top, "Include butcher knife", TomeOfArmsMod.IncludeButcherKnife);
             top = Rule(rt, top);
-            top = Toggle(rt, top, "Advanced tooltips", TomeOfArmsMod.AdvancedTooltips);
-            top = Toggle(rt, top, "Auto width", TomeOfArmsMod.AutoWidth);
-            top = Toggle(rt, top, "Auto height", TomeOfArmsMod.AutoHeight);
+            top = ToggleRow(rt, top, "Advanced tooltips", TomeOfArmsMod.AdvancedTooltips);
+            top = ToggleRow(rt, top, "Auto width", TomeOfArmsMod.AutoWidth);
+            top = ToggleRow(rt, top, "Auto height", TomeOfArmsMod.AutoHeight);
 
             rt.sizeDelta = new Vector2(Width, top + 6f);
             // Last among its siblings so it draws over the rest of the panel.
@@ -98,7 +98,7 @@ namespace TomeOfArms
         /// The value text sits at 224 and is 56 wide, ending at 280 inside the 284 wide row, to the
         /// right of the 214 wide label.
         /// </summary>
-        private static float Toggle(RectTransform parent, float y, string label, ConfigEntry<bool> entry)
+        private static float ToggleRow(RectTransform parent, float y, string label, ConfigEntry<bool> entry)
         {
             GameObject row = Row(parent, y, label);
             TextMeshProUGUI value = UiKit.Text(row.transform, "Value", "", 15f, TextAlignmentOptions.Right, UiKit.Gold);

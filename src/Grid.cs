@@ -115,7 +115,6 @@ namespace TomeOfArms
 
             foreach (Col col in _cols)
             {
-                Col captured = col;
                 GameObject cell = new GameObject("H_" + col.Key, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button), typeof(Hover));
                 cell.transform.SetParent(headers.transform, false);
                 Image cimg = cell.GetComponent<Image>();
@@ -126,7 +125,7 @@ namespace TomeOfArms
                 Button cbtn = cell.GetComponent<Button>();
                 cbtn.transition = Selectable.Transition.None;
                 cbtn.targetGraphic = cimg;
-                cbtn.onClick.AddListener(delegate { OnHeaderClicked(captured); });
+                cbtn.onClick.AddListener(delegate { OnHeaderClicked(col); });
                 RectTransform rt = cell.GetComponent<RectTransform>();
                 SpanHeader(rt, col);
                 _headerCells.Add(rt);
@@ -137,7 +136,7 @@ namespace TomeOfArms
                     if (cimg != null)
                         cimg.color = on ? hot : normal;
                     if (on)
-                        Tip.Show(TomePanel.TipHost(), captured.Tip);
+                        Tip.Show(TomePanel.TipHost(), col.Tip);
                     else
                         Tip.Hide();
                 };
@@ -190,7 +189,7 @@ namespace TomeOfArms
             if (_scroll == null)
                 return;
             // 30px left room for the row icons; the rest is a small safety gap.
-            UiKit.Place(_scroll.GetComponent<RectTransform>(), IconRoom, 118f, w - IconRoom - 30f, Mathf.Max(60f, h - 118f - 16f));
+            UiKit.Place(_scroll.GetComponent<RectTransform>(), IconRoom, TomePanel.ListTop, w - IconRoom - 30f, Mathf.Max(60f, h - TomePanel.ListTop - TomePanel.BottomPad));
             SyncHeader();
         }
 
@@ -207,7 +206,7 @@ namespace TomeOfArms
             float wr = _list.rect.width - insetR;
             if (wr <= 0f)
                 return;
-            UiKit.Place(_headerRow, IconRoom + insetR, 90f, wr, 26f);
+            UiKit.Place(_headerRow, IconRoom + insetR, TomePanel.HeaderY, wr, TomePanel.HeaderH);
         }
 
         private void LayoutCols()
@@ -274,7 +273,7 @@ namespace TomeOfArms
             ui.Cells = new TextMeshProUGUI[_cols.Length];
             for (int i = 0; i < _cols.Length; i++)
             {
-                TextMeshProUGUI t = UiKit.Text(go.transform, _cols[i].Key, "", 16f, _cols[i].Left ? TextAlignmentOptions.Left : TextAlignmentOptions.Right);
+                TextMeshProUGUI t = UiKit.Text(go.transform, _cols[i].Key, "", TomePanel.CellFont, _cols[i].Left ? TextAlignmentOptions.Left : TextAlignmentOptions.Right);
                 SpanCell(t.rectTransform, _cols[i], Inset(i));
                 ui.Cells[i] = t;
             }

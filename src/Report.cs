@@ -74,9 +74,8 @@ internal static class Report
         {
             // Invariant culture keeps the timestamp in the same format whatever the player's
             // locale.
-            CultureInfo c = CultureInfo.InvariantCulture;
             var sb = new StringBuilder();
-            sb.Append("Tome of Arms ").Append("0.1.0").Append(" report, written ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", c)).Append('\n');
+            sb.Append("Tome of Arms ").Append(TomeOfArmsMod.ModVersion).Append(" report, written ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append('\n');
             sb.Append("Worked out by the tome for the weapons carried now, at the skill held now, against each enemy\n");
             sb.Append("there is a record for; then what was recorded. Recorded figures are shown at today's skill.\n");
             // Handed to Arsenal.Collect for each enemy in turn and sorted after each fill.
@@ -255,12 +254,12 @@ internal static class Report
 
         // Craftable weapons come first and carried ones after, so a weapon found both ways is seen
         // twice but its name is added only once per key.
-        var seen = new List<ItemDrop.ItemData>();
+        var candidates = new List<ItemDrop.ItemData>();
         foreach (ItemDrop drop in WeaponCatalog.AllCraftable())
         {
             if (drop != null && drop.m_itemData?.m_shared != null)
             {
-                seen.Add(drop.m_itemData);
+                candidates.Add(drop.m_itemData);
             }
         }
 
@@ -268,11 +267,11 @@ internal static class Report
         {
             if (item?.m_shared != null && item.IsWeapon())
             {
-                seen.Add(item);
+                candidates.Add(item);
             }
         }
 
-        foreach (ItemDrop.ItemData item in seen)
+        foreach (ItemDrop.ItemData item in candidates)
         {
             Attack attack = item.m_shared.m_attack;
             // An item is skipped when its primary attack deals no damage, or when it has no damage

@@ -113,7 +113,6 @@ namespace TomeOfArms
 
             foreach (Choice choice in Choices)
             {
-                Choice picked = choice;
                 // Once a kind is chosen, no source row is highlighted, even though the source
                 // setting keeps its value.
                 bool selected = !byKind && choice.Source == source;
@@ -122,7 +121,7 @@ namespace TomeOfArms
                     // Picking a source clears the kind, so the source applies again and Label
                     // reports it.
                     TomeOfArmsMod.WeaponKind.Value = "";
-                    TomeOfArmsMod.WeaponList.Value = picked.Source;
+                    TomeOfArmsMod.WeaponList.Value = choice.Source;
                     Close();
                     onPicked?.Invoke();
                 });

@@ -25,8 +25,8 @@ internal sealed class Tally
     internal float PlainDamage, FinisherDamage, StaggeredDamage, BackstabDamage, PlainMin = float.MaxValue, PlainMax;
     // Plain-hit damage and hit count per type, one slot for each of the ten types. A slot that is never
     // used stays zero.
-    internal readonly float[] PlainByType = new float[10];
-    internal readonly int[] PlainTypeHits = new int[10];
+    internal readonly float[] PlainByType = new float[DamageLog.TypeCount];
+    internal readonly int[] PlainTypeHits = new int[DamageLog.TypeCount];
     internal int Swings;
     internal int Misses;
     internal float MissSeconds;

@@ -68,13 +68,13 @@ internal static class TryPopup
         _onPick = onPick;
         _popup = new GameObject("TomeOfArms_TryPopup", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
         _popup.transform.SetParent(parent, false);
-        var back = _popup.GetComponent<Image>();
-        back.color = new Color(0.06f, 0.05f, 0.04f, 0.98f);
-        back.raycastTarget = true;
+        var background = _popup.GetComponent<Image>();
+        background.color = new Color(0.06f, 0.05f, 0.04f, 0.98f);
+        background.raycastTarget = true;
         // A thin outline, so the menu reads as raised above the page.
-        Outline steel = _popup.AddComponent<Outline>();
-        steel.effectColor = new Color(0.75f, 0.62f, 0.4f, 0.9f);
-        steel.effectDistance = new Vector2(1f, -1f);
+        Outline outline = _popup.AddComponent<Outline>();
+        outline.effectColor = new Color(0.75f, 0.62f, 0.4f, 0.9f);
+        outline.effectDistance = new Vector2(1f, -1f);
 
         // The content width, e.g. 232 - 2 × 8 = 216.
         float inner = Width - 2f * Pad;

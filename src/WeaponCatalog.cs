@@ -70,7 +70,7 @@ internal static class WeaponCatalog
     private static float _storedAt = -1000f;
     private const float StoredSeconds = 3f;
 
-    internal static ItemDrop? Find(string name)
+    internal static ItemDrop Find(string name)
     {
         var ob = ObjectDB.instance;
         if (ob == null || ob.m_items == null || string.IsNullOrEmpty(name))
@@ -87,7 +87,7 @@ internal static class WeaponCatalog
                     continue;
                 // As with recipes, the first prefab registered under a name is kept.
                 if (!_everyByName.ContainsKey(data.m_shared.m_name))
-                    _everyByName[data.m_shared.m_name] = d!;
+                    _everyByName[data.m_shared.m_name] = d;
             }
         }
 
