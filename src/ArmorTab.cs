@@ -322,11 +322,7 @@ namespace TomeOfArms
             BoxMenu.Rule();
 
             foreach (Wardrobe.Kind kind in Wardrobe.Kinds)
-            {
-                // The name is copied into a local so that each row's callback picks its own kind.
-                string name = kind.Name;
-                BoxMenu.Row(name, current == name, () => Pick(name), "Every one of this kind that can be made, whether or not you have it.");
-            }
+                BoxMenu.Row(kind.Name, current == kind.Name, () => Pick(kind.Name), "Every one of this kind that can be made, whether or not you have it.");
 
             // The menu is sized only after all of its rows are added.
             BoxMenu.Size(MenuW);
